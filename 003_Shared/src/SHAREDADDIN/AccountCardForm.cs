@@ -298,7 +298,7 @@ namespace SyraBex.Shared
                 return new Region(path);
         }
 
-        private static GraphicsPath RoundedRect(Rectangle rect, int radius)
+        public static GraphicsPath RoundedRect(Rectangle rect, int radius)
         {
             int d = radius * 2;
             var path = new GraphicsPath();

@@ -22,7 +22,7 @@ namespace SyraBex.Shared
                 var exeSection = ConfigurationManager
                     .OpenExeConfiguration(System.Reflection.Assembly.GetExecutingAssembly().Location)
                     .AppSettings;
-                if (exeSection != null) return exeSection;
+                if (exeSection != null && exeSection.Settings.Count > 0) return exeSection;
             }
             catch { }
 
@@ -80,6 +80,8 @@ namespace SyraBex.Shared
         public static string TosUrl => Get("TosUrl", Url("tos"));
         public static string PrivacyUrl => Get("PrivacyUrl", Url("privacy-policy"));
         public static string DownloadUrl => Get("DownloadUrl", Url("download"));
+        // 离线编辑器资源目录（官网客户端的编辑器网页），缺省 %LOCALAPPDATA%\SyraBex\offline
+        public static string OfflineAssetsDir => Get("OfflineAssetsDir", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraBex", "offline"));
         public static string HelpCenterUrl => Get("HelpCenterUrl", Url("help"));
         public static string SupportUrl => Get("SupportUrl", Url("support"));
         public static string ContactUrl => Get("ContactUrl", Url("contact"));

@@ -493,7 +493,7 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
 
     public static event System.Action LoginAction;
 
-    public void OpenDialogUrl(string url, string loginPageUrl = null, System.Action<string> onNavigated = null, string htmlContent = null, (string name, object obj)? hostObject = null, string dialogTitle = null, (string name, object obj)[] extraHostObjects = null, WebViewDialog.MutexCategory category = WebViewDialog.MutexCategory.Container, double? sizeRatio = null, System.Windows.Forms.Form linkedCloseForm = null, System.Action<System.Windows.Forms.Form, Microsoft.Web.WebView2.WinForms.WebView2, System.Windows.Forms.Panel> onDialogContentReady = null, bool showSideBar = true, bool backdropMask = false, string aiPrompt = null)
+    public virtual void OpenDialogUrl(string url, string loginPageUrl = null, System.Action<string> onNavigated = null, string htmlContent = null, (string name, object obj)? hostObject = null, string dialogTitle = null, (string name, object obj)[] extraHostObjects = null, WebViewDialog.MutexCategory category = WebViewDialog.MutexCategory.Container, double? sizeRatio = null, System.Windows.Forms.Form linkedCloseForm = null, System.Action<System.Windows.Forms.Form, Microsoft.Web.WebView2.WinForms.WebView2, System.Windows.Forms.Panel> onDialogContentReady = null, bool showSideBar = true, bool backdropMask = false, string aiPrompt = null)
     {
         OpenDialogUrlCore(url, loginPageUrl, onNavigated, htmlContent, hostObject, dialogTitle,
                           extraHostObjects, category, sizeRatio, linkedCloseForm, onDialogContentReady,

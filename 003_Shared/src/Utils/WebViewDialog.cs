@@ -313,7 +313,9 @@ namespace SyraBex.Shared
             /// <summary>逻辑像素 → × (DPI/96) 换为设备像素。</summary>
             FixedLogical,
             /// <summary>按屏幕可用区域比例（0~1）。</summary>
-            RatioOfScreen
+            RatioOfScreen,
+            Auto = FixedLogical,
+            Fixed = FixedLogical,
         }
 
         /// <summary>互斥分类。同一分类（非 None）同时只保留一个窗口。</summary>
@@ -346,6 +348,9 @@ namespace SyraBex.Shared
             SaveChangesConfirm = 24,  // 保存更改确认
             SettingsSection = 25,     // 设置
             EmbeddedLocalFallbackHint = 26, // 嵌入式编辑器本地 URL 回退提示
+            General = 27,             // 通用提示（关闭程序、改名）
+            Other = 28,               // 其他
+            Normal = Container,       // 缺省（同 Container）
         }
 
         [Flags]
@@ -356,6 +361,7 @@ namespace SyraBex.Shared
             Maximize = 2,
             Close = 4,
             All = 7,
+            ShowCloseButton = Close,
         }
 
         public sealed class DialogOptions
@@ -475,12 +481,12 @@ namespace SyraBex.Shared
             catch { }
         }
 
-        private static void ApplyContainerPageUserAgent(WebView2 webview, string url)
+        /// <summary>容器页按宿主给出的专用 UA 设置（弹窗与客户端页签共用）。</summary>
+        public static void ApplyContainerPageUserAgent(CoreWebView2 core, string url)
         {
             try
             {
                 var host = Host as IContainerPageUaHost;
-                var core = webview?.CoreWebView2;
                 if (host == null || core == null) return;
 
                 var prev = core.Settings.UserAgent;
@@ -914,7 +920,7 @@ namespace SyraBex.Shared
                         DiagLog("load:ConfigureAddinWebView 失败 cat=" + opt.Category + " | " + exCfg);
                     }
 
-                    ApplyContainerPageUserAgent(webview, opt.Url);
+                    ApplyContainerPageUserAgent(webview.CoreWebView2, opt.Url);
 
                     if (!opt.DisableWindowOpenPatch)
                         webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(WebViewHostBase.WindowOpenPatchScript);

@@ -104,7 +104,7 @@ namespace SyraBex.Shared
 
         // ========== 模态 WebView ==========
 
-		public void OpenModalUrl(string url, Point? anchor = null)
+		public virtual void OpenModalUrl(string url, Point? anchor = null)
 		{
 			if (string.IsNullOrEmpty(url)) return;
 
@@ -357,7 +357,7 @@ namespace SyraBex.Shared
 			OpenWorkbenchAt(WorkbenchNavKeyOfPersonalFiles(chartId));
 		}
 
-		public void OpenWorkbenchAt(string navKey)
+		public virtual void OpenWorkbenchAt(string navKey)
 		{
 			string key = string.IsNullOrEmpty(navKey) ? WorkbenchDefaultNav : navKey;
 			try
@@ -385,9 +385,7 @@ namespace SyraBex.Shared
 				var core = form?.WebView?.CoreWebView2;
 				if (core == null) return false;
 
-				string script = "(function(){try{if(typeof window.__poNavTo!=='function')return false;window.__poNavTo("
-					+ EscapeJsStringLiteral(navKey) + ");return true;}catch(e){return false;}})()";
-				core.ExecuteScriptAsync(script);
+				core.ExecuteScriptAsync(WorkbenchNavScript(navKey));
 				ActivateForm(form);
 				return true;
 			}
@@ -395,6 +393,13 @@ namespace SyraBex.Shared
 			{
 				return false;
 			}
+		}
+
+		/// <summary>工作台页切到 navKey 的脚本：页面已就绪并已切换时结果为 true（客户端工作台页签共用）。</summary>
+		public static string WorkbenchNavScript(string navKey)
+		{
+			return "(function(){try{if(typeof window.__poNavTo!=='function')return false;window.__poNavTo("
+				+ EscapeJsStringLiteral(navKey) + ");return true;}catch(e){return false;}})()";
 		}
 
 		private static string TeamPickerHtml()
@@ -484,7 +489,7 @@ html, body { margin: 0; height: 100%; font-family: -apple-system, ""PingFang SC"
 		}
 
 		// 统一换页：把现有弹窗"就地"换成另一个页面，而不是真的再开一个 WebView2 窗口。
-        private static DialogShell RebuildDialogShellForReuse(Form form, string title, bool showSideBar, bool editorCloseConfirm = true)
+        private static DialogShell RebuildDialogShellForReuse(Form form, string title, bool showSideBar, bool editorCloseConfirm = true, bool canGoBack = false)
         {
             Panel content = null;
             Panel sidebar = null;
@@ -507,7 +512,7 @@ html, body { margin: 0; height: 100%; font-family: -apple-system, ""PingFang SC"
             content.Controls.Add(wv);
 
             if (sidebar != null) { form.Controls.Remove(sidebar); try { sidebar.Dispose(); } catch { } sidebar = null; }
-            if (showSideBar) { sidebar = BuildDialogSideBar(form, sideW, wv, editorCloseConfirm); form.Controls.Add(sidebar); }
+            if (showSideBar) { sidebar = BuildDialogSideBar(form, sideW, wv, editorCloseConfirm, canGoBack); form.Controls.Add(sidebar); }
 
             try { form.Text = title; } catch { }
             AttachFullScreenSupport(form);

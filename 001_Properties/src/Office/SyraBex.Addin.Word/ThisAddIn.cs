@@ -293,7 +293,7 @@ namespace SyraBex
         // <param name="category">窗口类型，决定与其他类型弹窗的互斥关系</param>
         // <param name="sizeRatio">窗口大小比例 (宽,高)</param>
         // <param name="linkedCloseForm">与其关联的窗体：关闭该窗体时本弹窗也需同时关闭；为 null 则不关联</param>
-        public void OpenDialogUrl(string url, string loginPageUrl = null, System.Action<string> onNavigated = null, string htmlContent = null, (string key, object obj)? hostObject = null, string dialogTitle = null, (string key, object obj)[] extraHostObjects = null, SyraBex.Shared.WebViewDialog.MutexCategory category = SyraBex.Shared.WebViewDialog.MutexCategory.Normal, double? sizeRatio = null, Form linkedCloseForm = null, System.Action<Form, Microsoft.Web.WebView2.WinForms.WebView2, Panel> onDialogContentReady = null, bool showSideBar = true, bool backdropMask = false, string aiPrompt = null)
+        public void OpenDialogUrl(string url, string loginPageUrl = null, System.Action<string> onNavigated = null, string htmlContent = null, (string name, object obj)? hostObject = null, string dialogTitle = null, (string name, object obj)[] extraHostObjects = null, SyraBex.Shared.WebViewDialog.MutexCategory category = SyraBex.Shared.WebViewDialog.MutexCategory.Normal, double? sizeRatio = null, Form linkedCloseForm = null, System.Action<Form, Microsoft.Web.WebView2.WinForms.WebView2, Panel> onDialogContentReady = null, bool showSideBar = true, bool backdropMask = false, string aiPrompt = null)
         {
             CurrentOpenMode = OpenMode.Dialog;
             _host?.OpenDialogUrl(url, loginPageUrl, onNavigated, htmlContent, hostObject, dialogTitle, extraHostObjects, category, sizeRatio, linkedCloseForm, onDialogContentReady, showSideBar, backdropMask, aiPrompt);
@@ -1849,12 +1849,12 @@ namespace SyraBex
                     newHost.AiAutoSend = autoSend;
                 }
                 FloatTrace($"OpenSidebar create title={title} promptLen={(pendingPrompt ?? "").Length} autoSend={autoSend} hasActiveWindow={activeWindow != null}");
-                var pane = activeWindow != null
+                var p = activeWindow != null
                     ? this.CustomTaskPanes.Add(newHost, title, activeWindow)
                     : this.CustomTaskPanes.Add(newHost, title);
-                pane.Width = 532;
-                pane.DockPosition = Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight;
-                InitAiSidebarAsync(pane, newHost, url);
+                p.Width = 532;
+                p.DockPosition = Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight;
+                InitAiSidebarAsync(p, newHost, url);
             }
             catch (Exception ex)
             {
@@ -1956,6 +1956,8 @@ namespace SyraBex
         }
 
         #region VSTO generated code
+
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
 
         internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
 

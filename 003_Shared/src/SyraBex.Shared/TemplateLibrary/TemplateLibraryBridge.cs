@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.WinForms;
 using System.Windows.Forms;
-using SyraBex.Shared.FileManage;
 
 namespace SyraBex.Shared.TemplateLibrary
 {

@@ -26,6 +26,7 @@ namespace SyraBex.Shared
             public Action<string, string> MarkdownInserter;
             // 当前文档提供器（Drawio/Office 自行注入）：用于对话框内嵌打开时绑定其生命周期
             public Func<object> ActiveDocumentProvider;
+            public Func<Microsoft.Office.Tools.CustomTaskPaneCollection> GetCustomTaskPanes; // 宿主的任务窗格集合（侧边栏）
         }
 
         private sealed class FullScreenState
@@ -45,7 +46,7 @@ namespace SyraBex.Shared
         }
 
         // 可拖拽调整大小的无边框窗体
-        private class ResizableBorderForm : Form
+        private partial class ResizableBorderForm : Form
         {
             private struct MinMaxInfo
             {

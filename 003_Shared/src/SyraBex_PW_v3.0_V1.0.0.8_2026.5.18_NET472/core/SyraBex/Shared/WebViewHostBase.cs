@@ -66,7 +66,7 @@ namespace SyraBex.Shared
         // ---- CustomTaskPane 模式 ----
 
         /// <summary>设置桥接对象后，把 TaskPaneHost 内的 WebView2 导航到 host.PendingUrl。</summary>
-        private async void BuildAndNavigateTaskPaneAsync(TaskPaneUI.TaskPaneHost host)
+        private async void BuildAndNavigateTaskPaneAsync(Microsoft.Office.Tools.CustomTaskPane pane, TaskPaneUI.TaskPaneHost host)
         {
             try
             {

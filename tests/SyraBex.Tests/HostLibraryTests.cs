@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using SyraBex.Shared;
+using Xunit;
+
+namespace SyraBex.Tests
+{
+    /// 库的宿主：登录态、关于/检查更新、设置开关、下载结果选择（经 WebView2 替身与站点替身）
+    [Collection("site")]
+    public class HostLibraryTests
+    {
+        private readonly SiteServer _site;
+        public HostLibraryTests(SiteServer site) { _site = site; }
+
+        private static WebViewHostBase NewHost()
+        {
+            var host = new WebViewHostBase(new WebViewHostBase.HostInfo { PlatformName = "Office", AddinUAFlag = "SyraBex.AddIn.Office" });
+            WebViewHost.Current = host;
+            WebViewDialog.Host = host;
+            return host;
+        }
+
+        private static WebView2 NewPage(WebViewHostBase host)
+        {
+            var wv = new WebView2();
+            Run(wv.EnsureCoreWebView2Async(Run(host.GetSharedWebView2EnvAsync())));
+            return wv;
+        }
+
+        // 建了 WinForms 控件后 await 的续体投递到界面线程：同步等待时抽消息循环
+        private static T Run<T>(Task<T> t) { UiThread.PumpUntil(() => t.IsCompleted); return t.Result; }
+        private static void Run(Task t) { UiThread.PumpUntil(() => t.IsCompleted); t.Wait(); }
+
+
+        [Fact]
+        public void SignIn_CookiePickedUpByLoginCheck_ThenLogout()
+        {
+            UiThread.Run(() =>
+            {
+                var host = NewHost();
+                var wv = NewPage(host);
+                Run(host.LogoutAsync());
+                Run(host.CheckLoginStateAsync(wv.CoreWebView2));
+                Assert.Equal("", host.LoginUserName);
+
+                _site.SignIn(wv.CoreWebView2, "alice");
+                Run(host.CheckLoginStateAsync(wv.CoreWebView2));
+                Assert.Equal("alice", host.LoginUserName);
+                Assert.Contains("\"member\":\"false\"", host.LoginVipJson);
+
+                Run(host.LogoutAsync());
+                Assert.Equal("", host.LoginUserName);
+                Assert.Empty(Run(wv.CoreWebView2.CookieManager.GetCookiesAsync(_site.BaseUrl + "/")));
+            });
+        }
+
+        [Fact]
+        public void About_CheckUpdate_ReportsServerVersion()
+        {
+            UiThread.Run(() =>
+            {
+                var host = NewHost();
+                var wv = NewPage(host);
+                var bridge = new AboutBridge(new Form());
+                bridge.Attach(wv.CoreWebView2);
+
+                File.WriteAllText(Path.Combine(_site.DataDir, "version.json"),
+                    "{\"version\":\"9.9.9.9\",\"downUrl\":\"" + _site.BaseUrl + "/download\",\"versionContent\":\"新功能\",\"forcedUpdate\":false,\"miniVersion\":\"\",\"publishStatus\":\"2\"}");
+                bridge.checkUpdate();
+                UiThread.PumpUntil(() => wv.CoreWebView2.ExecutedScripts.Any(s => s.Contains("9.9.9.9")));
+                Assert.Contains(wv.CoreWebView2.ExecutedScripts, s => s.Contains("9.9.9.9"));
+
+                File.Delete(Path.Combine(_site.DataDir, "version.json"));
+                bridge.checkUpdate();
+                UiThread.PumpUntil(() => wv.CoreWebView2.ExecutedScripts.Any(s => s.Contains("检查更新失败")));
+                Assert.Contains(wv.CoreWebView2.ExecutedScripts, s => s.Contains("检查更新失败"));
+            });
+        }
+
+        [Fact]
+        public void Settings_AutoUpdateSwitchPersists()
+        {
+            UiThread.Run(() =>
+            {
+                var bridge = new SettingsBridge(new Form());
+                bridge.setAutoUpdateEnabled(false);
+                Assert.False(WebViewHostBase.ReadAutoUpdateEnabled());
+                bridge.setAutoUpdateEnabled(true);
+                Assert.True(WebViewHostBase.ReadAutoUpdateEnabled());
+            });
+        }
+
+        [Fact]
+        public void DownloadResult_PageChoiceReachesCaller()
+        {
+            UiThread.Run(() =>
+            {
+                NewHost();
+                var choices = new System.Collections.Generic.List<DownloadResultChoice>();
+                string html = null;
+                var deadline = DateTime.Now.AddSeconds(15);
+                // 弹窗是模态的：在它的消息循环里由计时器充当页面——先点「插入」，回调拿到后再点「关闭」
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (o, e) =>
+                {
+                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download);
+                    var core = FindWebView(form)?.CoreWebView2;
+                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
+                    if (core?.Html == null) return;
+                    if (html == null) { html = core.Html; core.RaiseWebMessageReceived("\"insert\""); }
+                    else if (choices.Count > 0) { timer.Stop(); core.RaiseWebMessageReceived("\"close\""); }
+                };
+                timer.Start();
+                DownloadResultDialog.ShowDownloadResult("图.png", true, c => { choices.Add(c); return false; });
+                UiThread.PumpUntil(() => !timer.Enabled && WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download) == null);
+
+                Assert.Contains("图.png", html);
+                Assert.Equal(DownloadResultChoice.Insert, Assert.Single(choices));
+                Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download));
+            });
+        }
+
+        private static WebView2 FindWebView(Control c)
+        {
+            if (c == null) return null;
+            if (c is WebView2 w) return w;
+            foreach (Control child in c.Controls) { var f = FindWebView(child); if (f != null) return f; }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Office.Core;
+using Microsoft.Office.Tools.Word;
+using Microsoft.VisualStudio.Tools.Applications.Runtime;
+using Microsoft.Web.WebView2.WinForms;
+using SyraBex.Shared;
+using SyraBex.Shared.Offline;
+using Xunit;
+using Word = Microsoft.Office.Interop.Word;
+
+namespace SyraBex.Tests
+{
+    /// 像 VSTO 一样在替身 Word 里启动加载项并取功能区（一个进程只能启动一次），加载项跑在测试共用的界面线程上
+    public sealed class StartedWordAddin : IDisposable
+    {
+        public Word.Application Word { get; private set; }
+        public ThisAddIn AddIn { get; private set; }
+        public ImageShell.RibbonImageShell Ribbon { get; private set; }
+
+        public StartedWordAddin()
+        {
+            UiThread.Run(() =>
+            {
+                Word = new Word.Application();
+                IEntryPoint addin = new ThisAddIn(new ApplicationFactory(), new HostItemProvider(Word));
+                addin.Initialize();
+                addin.InitializeDataBindings();
+                addin.FinishInitialization();
+                AddIn = (ThisAddIn)addin;
+                Ribbon = (ImageShell.RibbonImageShell)addin.RequestService(typeof(IRibbonExtensibility).GUID);
+            });
+        }
+
+        /// 在加载项的 UI 线程上执行
+        public T Ui<T>(Func<T> f)
+        {
+            T r = default(T);
+            UiThread.Run(() => r = f());
+            return r;
+        }
+
+        /// 等到 f 在 UI 线程上给出非 null（最多 10 秒）
+        public T Wait<T>(Func<T> f) where T : class
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            {
+                var r = Ui(f);
+                if (r != null) return r;
+            }
+            return null;
+        }
+
+        public void Dispose() { }
+    }
+
+    /// Word 加载项：功能区新建云文件，编辑器页经 bridge 插图（带元数据）、插 Markdown，双击插件图按 OpenRoute 重开原稿
+    [Collection("site")]
+    public class WordAddinTests : IClassFixture<StartedWordAddin>
+    {
+        private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+        private const string Definition = "{\"root\":{\"data\":{\"text\":\"季度计划\"},\"children\":[]}}";
+        private readonly StartedWordAddin _w;
+        private readonly SiteServer _site;
+
+        public WordAddinTests(StartedWordAddin w, SiteServer site)
+        {
+            _w = w;
+            _site = site;
+        }
+
+        private sealed class Button : IRibbonControl
+        {
+            public Button(string id) { Id = id; }
+            public string Id { get; }
+        }
+
+        private static IEnumerable<Control> All(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All));
+
+        // 打开着的弹窗里、已挂 bridge 的页面（WebView2）
+        private static IEnumerable<WebView2> Pages() =>
+            Application.OpenForms.Cast<Form>().SelectMany(All).OfType<WebView2>().Where(v => v.CoreWebView2?.HostObjects.ContainsKey("bridge") == true);
+
+        private ScriptBridge BridgeOf(string url) =>
+            _w.Wait(() => Pages().FirstOrDefault(v => v.CoreWebView2.Source == url)?.CoreWebView2.HostObjects["bridge"] as ScriptBridge);
+
+        private void CloseEditor(string url) => _w.Ui(() => { Pages().FirstOrDefault(v => v.CoreWebView2.Source == url)?.FindForm()?.Close(); return 0; });
+
+        // 像用户在登录页登录过：站点发的 token 落进加载项共用的 WebView2 环境，加载项据此刷新登录态
+        private void SignIn()
+        {
+            string token = _site.SignIn("word_user");
+            Assert.True(_w.Ui(() =>
+            {
+                var wv = new WebView2();
+                wv.EnsureCoreWebView2Async(_w.AddIn.GetSharedWebView2EnvAsync().Result).Wait();
+                var cm = wv.CoreWebView2.CookieManager;
+                cm.AddOrUpdateCookie(cm.CreateCookie("token", token, new Uri(_site.BaseUrl).Host, "/"));
+                return _w.AddIn.CheckLoginStateAsync(wv.CoreWebView2);
+            }).Wait(10000));
+            Assert.Equal("word_user", _w.Ui(() => _w.AddIn.LoginUserName));
+        }
+
+        // 点功能区按钮新建云文件，等编辑器弹窗打开；返回编辑器地址
+        private string NewFileFromRibbon(string buttonId, string editorPath)
+        {
+            SignIn();
+            _w.Ui(() => { _w.Ribbon.OnAction(new Button(buttonId)); return 0; });
+            string url = _w.Wait(() => Pages().Select(v => v.CoreWebView2.Source).FirstOrDefault(s => s.Contains(editorPath)));
+            Assert.NotNull(url);
+            return url;
+        }
+
+        private List<Word.InlineShape> ShapesOf(string url) => _w.Ui(() =>
+            _w.Word.ActiveDocument.InlineShapes.Where(s => PoImageMeta.Parse(s.AlternativeText)?.Url == url).ToList());
+
+        // 新建导图，编辑器页插入当前图（导图编辑器须带图表定义），关掉编辑器，从文档读回元数据
+        private PoImageMeta InsertNewMindMap()
+        {
+            string url = NewFileFromRibbon("BtnMindMap", "/mindmap/");
+            var bridge = BridgeOf(url);
+            Assert.True(_w.Ui(() => bridge.InsertImage(Png, "季度计划.png", url, Definition, "", "png", "", false, false, "1", url)));
+            CloseEditor(url);
+            return PoImageMeta.Parse(_w.Ui(() => ShapesOf(url).Single().AlternativeText));
+        }
+
+        [Fact]
+        public void EditorInsertsImage_MetaInAltTextAndDefinitionInDocument()
+        {
+            var meta = InsertNewMindMap();
+
+            Assert.Equal("mind", meta.Type);
+            Assert.Equal(meta.Url.Substring(meta.Url.LastIndexOf('/') + 1), meta.Id);
+            Assert.Equal(OpenMode.Dialog, meta.GetOpenMode());
+            Assert.Equal(Definition, _w.Ui(() => CustomXmlDefReader.ReadDefinitionWithFallback(_w.Word.ActiveDocument.CustomXMLParts, null, meta.BlobId)));
+        }
+
+        [Fact]
+        public void EditorInsertsMarkdown_AsFormattedText()
+        {
+            string url = NewFileFromRibbon("BtnMarkdown", "/markdown_editor/");
+            var bridge = BridgeOf(url);
+            string tag = "周报" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True(_w.Ui(() => bridge.InsertMarkdown("# " + tag + "\n\n本周 **已上线** 两项", tag + ".md")));
+            CloseEditor(url);
+
+            string text = _w.Ui(() => _w.Word.ActiveDocument.Content.Text);
+            Assert.Contains(tag + "\r本周 已上线 两项\r", text);
+            int bold = text.IndexOf("已上线", text.IndexOf(tag));
+            Assert.Equal(1, _w.Ui(() => _w.Word.ActiveDocument.Range(bold, bold + 3).Bold));
+        }
+
+        [Fact]
+        public void DoubleClickImage_ReopensOriginalInEditor_SaveReplacesIt()
+        {
+            var meta = InsertNewMindMap();
+            Assert.Equal(OpenOriginalAction.Online, OpenRoute.DecideOpenOriginal("word", meta.Type, meta.IsLocalOrigin, meta.Url));
+
+            Assert.True(_w.Ui(() =>
+            {
+                var shape = ShapesOf(meta.Url).Single();
+                _w.Word.Selection.SetRange(shape.Range.Start, shape.Range.End);
+                return _w.Word.RaiseWindowBeforeDoubleClick();
+            }));
+
+            // 原稿在编辑器弹窗里重开；编辑器再插图时替换这张，而不是多插一张
+            var bridge = BridgeOf(meta.Url);
+            Assert.NotNull(bridge);
+            Assert.Equal(meta.Id, _w.Ui(() => _w.AddIn.PendingReplaceId));
+            _w.Ui(() => bridge.InsertImage(Png, "季度计划.png", meta.Url, Definition, "", "png", "", false, false, "2", meta.Url));
+            CloseEditor(meta.Url);
+            Assert.Single(ShapesOf(meta.Url));
+        }
+    }
+}
