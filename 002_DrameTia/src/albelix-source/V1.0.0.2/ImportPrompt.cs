@@ -8,7 +8,7 @@ namespace SyraBex.AddinClient
     using System.Threading.Tasks;
     using System.Web.Script.Serialization;
     using System.Windows.Forms;
-    using SyraBex.Shared.WebViewDialog;
+    using static SyraBex.Shared.WebViewDialog;
 
     /// <summary>
     /// 文件关联打开时的"是否导入"确认，复用本地 WebView 弹窗(非模态窗）。

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Web.Script.Serialization;
+using SyraBex.AddinClient;
+using SyraBex.Shared;
+using Xunit;
+using Core = Microsoft.Web.WebView2.Core.CoreWebView2;
+
+namespace SyraBex.Tests
+{
+    /// 客户端 DrameTia：按 Program.Main 起第一个实例（未登录 → 登录窗 → 经站点替身登录后显示主窗口），
+    /// 再测第二次启动经管道转交的 --quick-new、关闭编辑页签的改名提示、FreeMind 文件导入。
+    /// 客户端跑在自己的 AppDomain：Mono 的 WinForms 同步上下文、共享库的宿主与登录态都是进程级静态量，不与加载项测试混用。
+    [Collection("site")]
+    public class ClientTests
+    {
+        private static ClientDriver _client;
+
+        public ClientTests(SiteServer site)
+        {
+            lock (typeof(ClientTests))
+            {
+                if (_client != null) return;
+                var domain = AppDomain.CreateDomain("DrameTia", null, AppDomain.CurrentDomain.SetupInformation);
+                var client = (ClientDriver)domain.CreateInstanceAndUnwrap(typeof(ClientDriver).Assembly.FullName, typeof(ClientDriver).FullName);
+                client.StartSignedIn(site.BaseUrl, site.DataDir);
+                _client = client;
+            }
+        }
+
+        [Fact]
+        public void SecondLaunch_QuickNew_OpensTabForNewServerFile() => _client.SecondLaunchQuickNew();
+
+        [Fact]
+        public void CloseEditorTab_PromptsRename_CancelClosesTab() => _client.CloseTabThroughPrompt();
+
+        [Fact]
+        public void ImportFreeMindFile_EndsInEditorTab() => _client.ImportFreeMind();
+    }
+
+    /// 在客户端 AppDomain 里驱动 Program 建起的 MainForm；不满足时抛异常（消息带回测试）
+    public sealed class ClientDriver : MarshalByRefObject
+    {
+        private string _site, _data;
+        private ClientHost _host;
+        private MainForm Shell => _host.Shell;
+
+        public override object InitializeLifetimeService() => null;
+
+        // 第一个实例：Program.Main 跑在自己的 STA 线程；登录窗里打开站点替身的 /login?name=alice 即登录
+        public void StartSignedIn(string site, string data)
+        {
+            _site = site;
+            _data = data;
+            WebViewHostBase.ClearLoginState();
+            var ui = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Wait(() => (_host = WebViewHost.Current as ClientHost)?.Shell != null && DialogCore(WebViewDialog.MutexCategory.Login) != null, "登录窗", false);
+            WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Login).Invoke((Action)(() =>
+                DialogCore(WebViewDialog.MutexCategory.Login).Navigate(_site + "/login?name=alice")));
+            Wait(() => Shell.Visible && _host.LoginUserName == "alice" && DialogCore(WebViewDialog.MutexCategory.Login) == null
+                       && Tabs().Any(t => t.IsWorkbench), "登录后显示主窗口与工作台页签");
+        }
+
+        public void SecondLaunchQuickNew()
+        {
+            var before = new HashSet<string>(SiteFiles().Keys);
+            // 第二次启动：同名互斥体已被占用 → 经命名管道把 quicknew:mindmap 交给第一个实例后返回
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--quick-new", "mindmap" } });
+            var tab = WaitEditorTab(WaitNewFile(before));
+            Check(!tab.IsWorkbench && tab.Closable, "新页签是可关闭的编辑页签");
+        }
+
+        public void CloseTabThroughPrompt()
+        {
+            var before = new HashSet<string>(SiteFiles().Keys);
+            OnUi(() => Shell.QuickNew("mind_free"));
+            var tab = WaitEditorTab(WaitNewFile(before));
+            Wait(() => tab.Title == "未命名文件", "页签标题取页面标题");
+
+            OnUi(() => Shell.RequestCloseTab(tab));
+            Wait(() => DialogCore(WebViewDialog.MutexCategory.General)?.Html != null, "改名提示弹窗");
+            Check(DialogCore(WebViewDialog.MutexCategory.General).Html.Contains("value=\"未命名文件\""), "提示里带当前文件名");
+            Check(Tabs().Contains(tab), "提示期间页签还在");
+            // 页面点「取消」：不改名，直接关闭页签
+            OnUi(() => DialogCore(WebViewDialog.MutexCategory.General).RaiseWebMessageReceived("{\"op\":\"cancel\"}"));
+            Wait(() => !Tabs().Contains(tab) && DialogCore(WebViewDialog.MutexCategory.General) == null, "页签与弹窗都已关闭");
+        }
+
+        public void ImportFreeMind()
+        {
+            string mm = Path.Combine(Path.GetTempPath(), "Trip-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".mm");
+            File.WriteAllText(mm, "<map><node TEXT=\"Trip\"><node TEXT=\"Tickets\"/><node TEXT=\"Hotel\"/></node></map>");
+            try
+            {
+                var before = new HashSet<string>(SiteFiles().Keys);
+                OnUi(() => Shell.OpenImportFile(mm));
+                // 导入确认弹窗：页面点「导入」
+                Wait(() => DialogCore(WebViewDialog.MutexCategory.Other)?.Html?.Contains(Path.GetFileName(mm)) == true, "导入确认弹窗");
+                OnUi(() => DialogCore(WebViewDialog.MutexCategory.Other).RaiseWebMessageReceived("{\"op\":\"confirm\"}"));
+                string id = WaitNewFile(before);
+                WaitEditorTab(id);
+                var file = SiteFiles()[id];
+                Check((string)file["name"] == Path.GetFileNameWithoutExtension(mm), "云文件名取自本地文件名");
+                Check(((string)file["definition"]).Contains("Tickets"), "导入的是解析出的导图");
+            }
+            finally { File.Delete(mm); }
+        }
+
+        private static Core DialogCore(WebViewDialog.MutexCategory category) =>
+            (WebViewDialog.GetCategoryForm(category) as ModalWebViewForm)?.WebView?.CoreWebView2;
+
+        private List<ClientTab> Tabs() =>
+            new List<ClientTab>((List<ClientTab>)typeof(MainForm).GetField("_tabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Shell));
+
+        private void OnUi(Action a) => Shell.Invoke(a);
+
+        private static void Check(bool ok, string what)
+        {
+            if (!ok) throw new Exception("未满足：" + what);
+        }
+
+        // 条件在界面线程上求值（主窗口句柄建好之前算未满足），最多等 20 秒
+        private void Wait(Func<bool> cond, string what, bool onUi = true)
+        {
+            for (int i = 0; i < 200; i++, Thread.Sleep(100))
+                if (onUi ? Shell.IsHandleCreated && (bool)Shell.Invoke(cond) : cond()) return;
+            Check(false, what + "（等待超时）");
+        }
+
+        // 站点替身里 alice 名下的文件（id → 记录）
+        private Dictionary<string, Dictionary<string, object>> SiteFiles() =>
+            Directory.CreateDirectory(Path.Combine(_data, "users", "alice", "files")).GetFiles("*.json")
+                .ToDictionary(f => Path.GetFileNameWithoutExtension(f.Name), f => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(f.FullName)));
+
+        private string WaitNewFile(HashSet<string> before)
+        {
+            string id = null;
+            Wait(() => (id = SiteFiles().Keys.FirstOrDefault(k => !before.Contains(k))) != null, "站点新建了文件", false);
+            return id;
+        }
+
+        // 导图编辑页签已打开、在前台并已导航到该文件
+        private ClientTab WaitEditorTab(string fileId)
+        {
+            string url = _site + "/mindmap/" + fileId;
+            ClientTab tab = null;
+            Wait(() => (tab = Tabs().FirstOrDefault(t => t.Key == "editor:" + url)) != null && Shell.ActiveCoreWebView2?.Source == url, "编辑页签 " + url);
+            return tab;
+        }
+    }
+}
