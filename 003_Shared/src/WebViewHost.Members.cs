@@ -532,6 +532,27 @@ namespace SyraBex.Shared
 
         // ======== 弹窗导航 ========
 
+        /// <summary>弹窗壳体里显示宿主给的 HTML（工作台等本地页）：初始化 CoreWebView2，挂上宿主对象后载入。</summary>
+        private async void NavigateToHtml(WebView2 webView, string html, (string name, object obj)? hostObject, (string name, object obj)[] extraHostObjects)
+        {
+            try
+            {
+                await webView.EnsureCoreWebView2Async(await GetSharedWebView2EnvAsync());
+                var core = webView.CoreWebView2;
+                if (core == null) return;
+                ConfigureAddinWebView(webView);
+                ApplyDevToolsConfig(core, true);
+                foreach (var h in (hostObject.HasValue ? new[] { hostObject.Value } : new (string name, object obj)[0]).Concat(extraHostObjects ?? new (string name, object obj)[0]))
+                    WebMessageRpc.RegisterHostObject(core, h.name, h.obj);
+                core.NavigateToString(html);
+            }
+            catch (Exception ex)
+            {
+                WebViewDialog.DiagLog("NavigateToHtml 失败 | " + ex.Message);
+                try { webView.FindForm()?.Close(); } catch { }
+            }
+        }
+
         /// <summary>
         /// 弹窗壳体里的 WebView 导航：初始化 CoreWebView2、宿主配置后交 NavigateWithBridge。
         /// initialLoad=false（就地转入的本地编辑器）只做基础配置后直接导航；

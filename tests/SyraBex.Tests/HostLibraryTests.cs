@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SyraBex.Tests
 {
-    /// 库的宿主：登录态、关于/检查更新、设置开关、下载结果选择（经 WebView2 替身与站点替身）
+    /// 库的宿主：登录态、关于/检查更新、设置开关、下载结果选择、账户卡片、离站确认、保存更改确认（经 WebView2 替身与站点替身）
     [Collection("site")]
     public class HostLibraryTests
     {
@@ -122,6 +122,88 @@ namespace SyraBex.Tests
                 Assert.Contains("图.png", html);
                 Assert.Equal(DownloadResultChoice.Insert, Assert.Single(choices));
                 Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download));
+            });
+        }
+
+        [Fact]
+        public void AccountCard_ShowsSignedInFreeUser_PayClosesCard()
+        {
+            UiThread.Run(() =>
+            {
+                var host = NewHost();
+                var wv = NewPage(host);
+                _site.SignIn(wv.CoreWebView2, "erin");
+                Run(host.CheckLoginStateAsync(wv.CoreWebView2));
+                var before = Application.OpenForms.Cast<Form>().ToList();
+                AccountCardHtml.ShowCard();
+                var core = FindWebView(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.AccountCenter))?.CoreWebView2;
+                UiThread.PumpUntil(() => core?.Html != null);
+
+                Assert.Contains("erin", core.Html);
+                Assert.Contains("免费版", core.Html);        // 站点替身答非会员：卡片不得显示为会员
+                Assert.Contains("memberPromo", core.Html);
+                // 页面点「立即开通」：打开支付页，随后关掉卡片
+                ((dynamic)core.HostObjects["card"]).openPay();
+                UiThread.PumpUntil(() => WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.AccountCenter) == null);
+                Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.AccountCenter));
+                foreach (var f in Application.OpenForms.Cast<Form>().Except(before).ToList()) f.Close();
+                Run(host.LogoutAsync());
+            });
+        }
+
+        [Fact]
+        public void ExternalLink_LeaveSiteConfirm_CancelDoesNotLeave()
+        {
+            UiThread.Run(() =>
+            {
+                NewHost();
+                string html = null;
+                var deadline = DateTime.Now.AddSeconds(15);
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (o, e) =>
+                {
+                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.LeaveConfirm);
+                    var core = FindWebView(form)?.CoreWebView2;
+                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
+                    if (core?.Html == null) return;
+                    timer.Stop();
+                    html = core.Html;
+                    ((dynamic)core.HostObjects["leavesite"]).cancel();
+                };
+                timer.Start();
+                Assert.True(ExternalNav.IsExternalUrl("https://example.org/a"));
+                Assert.False(ExternalNav.ConfirmOpenExternal("https://example.org/a"));
+                Assert.Contains("example.org/a", html);
+                Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.LeaveConfirm));
+            });
+        }
+
+        [Fact]
+        public void SaveChangesConfirm_PageChoiceReturnsPath()
+        {
+            UiThread.Run(() =>
+            {
+                NewHost();
+                var dir = Path.Combine(Path.GetTempPath(), "sbx-save");
+                var deadline = DateTime.Now.AddSeconds(15);
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (o, e) =>
+                {
+                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.SaveChangesConfirm);
+                    var core = FindWebView(form)?.CoreWebView2;
+                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
+                    if (core?.Html == null) return;
+                    timer.Stop();
+                    core.RaiseWebMessageReceived("{\"op\":\"save\",\"name\":\"流程2\",\"mode\":\"local\"}");
+                };
+                timer.Start();
+                var choice = EmbedConfirmDialogs.AskSaveChanges(new EmbedConfirmDialogs.SaveChangesConfirmRequest
+                    { FileName = "流程", NameReadOnly = false, Directory = dir, Extension = "posf" });
+
+                Assert.Equal(EmbedConfirmDialogs.SaveChangesChoice.Decision.Save, choice.Choice);
+                Assert.Equal(Path.Combine(dir, "流程2.posf"), choice.FullPath);
+                Assert.True(choice.NameModified);
+                Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.SaveChangesConfirm));
             });
         }
 

@@ -174,5 +174,74 @@ namespace SyraBex.Tests
             CloseEditor(meta.Url);
             Assert.Single(ShapesOf(meta.Url));
         }
+
+        private string Label(string id) => _w.Ui(() => _w.Ribbon.GetLabel(new Button(id)).Replace("\u2060", ""));
+
+        [Fact]
+        public void Ribbon_ShowsSignedInUser_BackToLoginAfterLogout()
+        {
+            SignIn();
+            Assert.Equal("word_…", Label("BtnLoginMain"));
+            _w.Ui(() => { _w.Ribbon.OnAction(new Button("BtnLogout")); return 0; });
+            Assert.NotNull(_w.Wait(() => string.IsNullOrEmpty(_w.AddIn.LoginUserName) ? "" : null));
+            Assert.Equal("登录", Label("BtnLoginMain"));
+        }
+
+        [Fact]
+        public void AiMenuOnSelectedText_OpensAiSidebarWithTextAsPrompt()
+        {
+            SignIn();
+            string text = "项目计划：需求、设计、开发、测试" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            _w.Ui(() =>
+            {
+                var doc = _w.Word.ActiveDocument;
+                doc.Content.InsertAfter(text + "\r");
+                int s = doc.Content.Text.IndexOf(text);
+                _w.Word.Selection.SetRange(s, s + text.Length);
+                _w.Word.RaiseWindowBeforeRightClick();
+                // 右键菜单「AI生成」→「思维导图」
+                var bar = _w.Word.CommandBars["Text"];
+                var controls = (CommandBarControls)typeof(ThisAddIn).Assembly.GetType("Microsoft.Office.Core.CommandBar").GetProperty("Controls").GetValue(bar);
+                controls.OfType<CommandBarPopup>().Single(c => c.Caption == "AI生成").Controls.OfType<CommandBarButton>().First(b => b.Tag == "mind").Execute();
+                return 0;
+            });
+            // AI 侧边栏打开 AI 页，选中文字作为提示词写进页面输入框
+            var pane = _w.Wait(() => _w.AddIn.CustomTaskPanes.FirstOrDefault(p => p.Title == "AI生成" && p.Visible && All(p.Control).OfType<WebView2>()
+                .Any(v => v.CoreWebView2?.ExecutedScripts.Any(js => js.Contains("\"prompt\"") && js.Contains(text)) == true)));
+            Assert.NotNull(pane);
+            Assert.StartsWith(Config.SelectionMindUrl, ((ImageShell.TaskPaneUI.TaskPaneHost)pane.Control).PendingUrl);
+        }
+
+        [Fact]
+        public void WpsEditableGraphic_DoubleClickConfirm_ImportsIntoNewEditor()
+        {
+            SignIn();
+            string def = "{\"root\":{\"data\":{\"text\":\"WPS图\"},\"children\":[]}}";
+            string inner = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Uri.EscapeDataString(def)));
+            string data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"Category\":\"mind\",\"FileId\":\"f1\",\"Definition\":\"" + inner + "\"}"));
+            string png = System.IO.Path.GetTempFileName() + ".png";
+            System.IO.File.WriteAllBytes(png, Convert.FromBase64String(Png));
+            var before = _w.Ui(() => Pages().Select(v => v.CoreWebView2.Source).ToList());
+            _w.Ui(() =>
+            {
+                // WPS 存下的可编辑图形：customXml 里的 extobj + 替代文字为 insertimage 的图片
+                var doc = _w.Word.ActiveDocument;
+                doc.CustomXMLParts.Add("<s:customData xmlns:s=\"http://www.wps.cn/officeDocument/2013/wpsCustomData\"><s:extobj name=\"wpsobj1\"><s:extobjdata type=\"0\" data=\"" + data + "\"/></s:extobj></s:customData>");
+                var end = doc.Content;
+                end.Collapse(0);
+                var shape = doc.InlineShapes.AddPicture(png, Range: end);
+                shape.AlternativeText = "insertimage";
+                _w.Word.Selection.SetRange(shape.Range.Start, shape.Range.End);
+                return _w.Word.RaiseWindowBeforeDoubleClick();
+            });
+            var confirm = _w.Wait(() => Application.OpenForms.Cast<Form>().SelectMany(All).OfType<WebView2>()
+                .Select(v => v.CoreWebView2?.HostObjects.TryGetValue("editablegraphic", out var b) == true ? b as EmbedConfirmDialogs.EditableGraphicConfirmBridge : null).FirstOrDefault(b => b != null));
+            Assert.NotNull(confirm);
+            _w.Ui(() => { confirm.confirm(); return 0; });
+            // 导入为新的云端导图，在编辑器里打开
+            string url = _w.Wait(() => Pages().Select(v => v.CoreWebView2.Source).FirstOrDefault(s => s.Contains("/mindmap/") && !before.Contains(s)));
+            Assert.NotNull(url);
+            CloseEditor(url);
+        }
     }
 }

@@ -219,6 +219,8 @@ input:checked + .slider .label-off { opacity:0; }
         /// <summary>打开二级分区页：「‹ 返回」行 + 分区内容，高度按分区行数计算。</summary>
         internal static void ShowSection(string id)
         {
+            // 换分区：先关上一个二级页（二级页都是 Html 页、地址同为空，不关会把旧页抬回前台）
+            WebViewDialog.CloseByCategory(WebViewDialog.MutexCategory.SettingsSection);
             string title;
             string body;
             int logicalHeight;

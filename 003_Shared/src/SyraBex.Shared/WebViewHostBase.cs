@@ -611,7 +611,7 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
         // 新建模式在 Load 时导航；复用模式推迟到下一轮消息循环导航。
         if (reuseForm == null)
         {
-            form.Load += (s, e) => { NavigateToPage(webView, url, true, aiPrompt); };
+            form.Load += (s, e) => { if (isHtml) NavigateToHtml(webView, htmlContent, hostObject, extraHostObjects); else NavigateToPage(webView, url, true, aiPrompt); };
         }
         else
         {

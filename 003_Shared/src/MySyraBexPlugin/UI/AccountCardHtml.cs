@@ -87,6 +87,7 @@ body::-webkit-scrollbar { display:none; }
                     "AccountCardImages"),
                 HostObject = ("card", bridge),
                 OnWebViewReady = wv => bridge.Attach(wv.CoreWebView2),
+                OnFormCreated = f => bridge.SetForm(f),
             });
         }
 
@@ -281,10 +282,11 @@ body::-webkit-scrollbar { display:none; }
     [ClassInterface(ClassInterfaceType.AutoDual)]
     public class AccountCardBridge
     {
-        private readonly System.Windows.Forms.Form _form;
+        private System.Windows.Forms.Form _form;
         private Microsoft.Web.WebView2.Core.CoreWebView2 _core;
         public AccountCardBridge(System.Windows.Forms.Form form) { _form = form; }
         internal void Attach(Microsoft.Web.WebView2.Core.CoreWebView2 core) { _core = core; }
+        internal void SetForm(System.Windows.Forms.Form form) { _form = form; }
         public void close() { _form?.Close(); }
         public void openSetting() { OpenAfterClose(Config.SettingUrl); }
         public void openPay() { OpenAfterClose(AccountCardHtml.PayUrlPublic); }
