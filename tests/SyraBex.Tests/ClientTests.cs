@@ -13,7 +13,8 @@ using Core = Microsoft.Web.WebView2.Core.CoreWebView2;
 namespace SyraBex.Tests
 {
     /// 客户端 DrameTia：按 Program.Main 起第一个实例（未登录 → 登录窗 → 经站点替身登录后显示主窗口），
-    /// 再测第二次启动经管道转交的 --quick-new、关闭编辑页签的改名提示、FreeMind 文件导入。
+    /// 再测第二次启动经管道转交的 --quick-new、关闭编辑页签的改名提示、FreeMind 文件导入、
+    /// 工作台模板新建、打开本地 .pos 进本地编辑页签并保存、关窗进托盘后再次启动唤回。
     /// 客户端跑在自己的 AppDomain：Mono 的 WinForms 同步上下文、共享库的宿主与登录态都是进程级静态量，不与加载项测试混用。
     [Collection("site")]
     public class ClientTests
@@ -40,12 +41,21 @@ namespace SyraBex.Tests
 
         [Fact]
         public void ImportFreeMindFile_EndsInEditorTab() => _client.ImportFreeMind();
+
+        [Fact]
+        public void WorkbenchUseTemplate_OpensEditorTab() => _client.WorkbenchUseTemplate();
+
+        [Fact]
+        public void SecondLaunch_LocalPosFile_OpensLocalTabThatSaves() => _client.OpenLocalPos();
+
+        [Fact]
+        public void CloseWindow_ToTray_SecondLaunchRestores() => _client.CloseToTrayAndBack();
     }
 
     /// 在客户端 AppDomain 里驱动 Program 建起的 MainForm；不满足时抛异常（消息带回测试）
     public sealed class ClientDriver : MarshalByRefObject
     {
-        private string _site, _data;
+        private string _site, _data, _offline;
         private ClientHost _host;
         private MainForm Shell => _host.Shell;
 
@@ -57,6 +67,11 @@ namespace SyraBex.Tests
             _site = site;
             _data = data;
             WebViewHostBase.ClearLoginState();
+            // 本地编辑器资源（离线编辑开关按进程里首次判定，须在启动前备好）
+            _offline = Path.Combine(data, "offline");
+            Directory.CreateDirectory(Path.Combine(_offline, "v5_editor", "source", "diagraming"));
+            File.WriteAllText(Path.Combine(_offline, "v5_editor", "source", "diagraming", "index.html"), "<html><title>offline editor</title></html>");
+            SyraBex.Shared.Offline.OfflineEditorAssets.Dir = _offline;
             var ui = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
@@ -112,6 +127,46 @@ namespace SyraBex.Tests
             finally { File.Delete(mm); }
         }
 
+        public void WorkbenchUseTemplate()
+        {
+            File.WriteAllText(Path.Combine(_data, "templates", "tpl-client.json"),
+                "{\"id\":\"tpl-client\",\"name\":\"客户端模板\",\"type\":\"flowbase\",\"definition\":{\"elements\":{}}}");
+            var before = new HashSet<string>(SiteFiles().Keys);
+            var wb = Tabs().Single(t => t.IsWorkbench);
+            OnUi(() => Shell.ActivateWorkbench());
+            Wait(() => wb.WebView?.CoreWebView2?.Html?.Contains("tplib") == true, "工作台页签载入模板库页");
+            // 页面点模板「使用」：经消息 RPC 调 tplib.CreateTemplateFromUse
+            OnUi(() => wb.WebView.CoreWebView2.RaiseWebMessageReceived("{\"__poRpc\":1,\"id\":1,\"host\":\"tplib\",\"method\":\"CreateTemplateFromUse\",\"args\":["
+                + new JavaScriptSerializer().Serialize("{\"chartId\":\"tpl-client\",\"kind\":\"flow\",\"category\":\"flowbase\"}") + "]}"));
+            WaitEditorTab(WaitNewFile(before), "diagraming");
+        }
+
+        public void OpenLocalPos()
+        {
+            string pos = Path.Combine(_offline, "plan-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".pos");
+            File.WriteAllText(pos, "{\"diagram\":{\"elements\":{}},\"meta\":{\"diagramInfo\":{\"category\":\"flow\"}}}");
+            // 以 '/' 开头的参数按开关跳过（Windows 约定），这里交相对路径
+            string arg = Uri.UnescapeDataString(new Uri(Environment.CurrentDirectory + "/").MakeRelativeUri(new Uri(pos)).ToString());
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { arg } });
+            ClientTab tab = null;
+            Wait(() => (tab = Tabs().FirstOrDefault(t => t.Key == "local:" + arg)) != null && Shell.ActiveCoreWebView2?.Html?.Contains("offline editor") == true, "本地编辑页签");
+            // 页面经 poOffline 保存改动
+            OnUi(() => tab.WebView.CoreWebView2.RaiseWebMessageReceived("{\"__poRpc\":1,\"id\":1,\"host\":\"poOffline\",\"method\":\"Save\",\"args\":["
+                + new JavaScriptSerializer().Serialize("{\"diagram\":{\"elements\":{\"a\":1}}}") + ",false]}"));
+            Wait(() => File.ReadAllText(pos).Contains("\"a\":1"), "本地文件已保存", false);
+        }
+
+        public void CloseToTrayAndBack()
+        {
+            OnUi(() => Shell.Close());
+            Wait(() => DialogCore(WebViewDialog.MutexCategory.General)?.Html?.Contains("minimize") == true, "关窗提示");
+            OnUi(() => DialogCore(WebViewDialog.MutexCategory.General).RaiseWebMessageReceived("{\"op\":\"minimize\"}"));
+            Wait(() => !Shell.Visible && Tabs().Any(t => t.IsWorkbench), "主窗口进托盘");
+            // 再次启动（无参数）：经管道唤回已有实例
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+            Wait(() => Shell.Visible, "主窗口唤回");
+        }
+
         private static Core DialogCore(WebViewDialog.MutexCategory category) =>
             (WebViewDialog.GetCategoryForm(category) as ModalWebViewForm)?.WebView?.CoreWebView2;
 
@@ -146,9 +201,9 @@ namespace SyraBex.Tests
         }
 
         // 导图编辑页签已打开、在前台并已导航到该文件
-        private ClientTab WaitEditorTab(string fileId)
+        private ClientTab WaitEditorTab(string fileId, string editor = "mindmap")
         {
-            string url = _site + "/mindmap/" + fileId;
+            string url = _site + "/" + editor + "/" + fileId;
             ClientTab tab = null;
             Wait(() => (tab = Tabs().FirstOrDefault(t => t.Key == "editor:" + url)) != null && Shell.ActiveCoreWebView2?.Source == url, "编辑页签 " + url);
             return tab;

@@ -31,6 +31,8 @@ namespace SyraBex.AddinClient
             // 登录态刷新（本实例或其它实例改了登录）→ 标题栏头像
             info.InvalidateRibbonAll = () => { var s = Shell; if (s != null && !s.IsDisposed) s.RefreshAvatar(); };
             LoginAction += () => InvokeOnUiThread(OnLoggedIn);
+            // 本地（离线）编辑器进主窗口页签
+            SyraBex.Shared.Offline.OfflineEditorHost.OpenInHostTab = (file, kind) => { var s = Shell; return s != null && !s.IsDisposed && s.OpenLocalFileTab(file, false, kind); };
         }
 
         // ======== 日志 ========

@@ -37,6 +37,9 @@ namespace SyraBex.Shared.Offline {
             new[] { "markdown", "markdown_editor", ".md" },
         };
 
+        // 宿主自带页签时由宿主承载（本地文件, 新建类型）→ 是否已打开；为 null 时开独立窗口。
+        public static Func<string, string, bool> OpenInHostTab;
+
         private static readonly Dictionary<Control, Container> Containers = new Dictionary<Control, Container>();
         private static readonly JavaScriptSerializer Js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private static readonly Encoding Utf8 = new UTF8Encoding(false);
@@ -242,6 +245,7 @@ namespace SyraBex.Shared.Offline {
                     localFile = dlg.FileName;
                 }
             }
+            if (OpenInHostTab != null) return OpenInHostTab(localFile, null);
             var open = Containers.Values.FirstOrDefault(c => string.Equals(c.LocalFile, localFile, StringComparison.OrdinalIgnoreCase));
             if (open != null) {
                 open.Root.FindForm()?.Activate();
@@ -252,6 +256,7 @@ namespace SyraBex.Shared.Offline {
 
         public static void ShowNew(string kind)
         {
+            if (OpenInHostTab != null) { OpenInHostTab(null, kind); return; }
             ShowCore(null, kind, null, null, false, false);
         }
 
