@@ -411,31 +411,6 @@ namespace SyraBex.Shared
             }
         }
 
-        /// <summary>简单等待窗（无 WebView2 依赖），居中于鼠标所在屏幕；调用方负责关闭。</summary>
-        public Form ShowLoadingForm(string text)
-        {
-            var screen = Screen.FromPoint(Cursor.Position);
-            float scale = DpiScale.OfScreen(screen);
-            var form = new Form
-            {
-                FormBorderStyle = FormBorderStyle.None,
-                StartPosition = FormStartPosition.Manual,
-                ShowInTaskbar = false,
-                TopMost = true,
-                BackColor = Color.White,
-                AutoScaleMode = AutoScaleMode.None,
-                Icon = PopupLogoIcon.Icon,
-                ClientSize = new Size((int)(300 * scale), (int)(120 * scale))
-            };
-            form.Location = new Point(screen.WorkingArea.X + (screen.WorkingArea.Width - form.Width) / 2,
-                                      screen.WorkingArea.Y + (screen.WorkingArea.Height - form.Height) / 2);
-            form.Controls.Add(new Label { Text = text, TextAlign = ContentAlignment.MiddleCenter, Dock = DockStyle.Fill, Font = new Font("Microsoft YaHei UI", 12f) });
-            form.Controls.Add(new ProgressBar { Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30, Dock = DockStyle.Bottom, Height = (int)(18 * scale) });
-            form.Show();
-            form.Refresh();
-            return form;
-        }
-
         // ======== 缓存 / 白屏 ========
 
         /// <summary>清 WebView2 磁盘缓存与 CacheStorage（白屏自愈、设置页清缓存）。</summary>

@@ -202,19 +202,8 @@ namespace SyraBex.Shared
             ImportDialog.Show(this);
         }
 
-        /// <summary>
-        /// 原生 WinForms 导入流程：
-        /// 1. OpenFileDialog 选文件
-        /// 2. 弹简单 loading 窗（导入失败 / 超时也会关闭）
-        /// 3. 在临时 WebView2 里取主站 cookie，复用 ImportFileHelper
-        /// 4. 创建成功 → 打开编辑器
-        /// 5. 任何失败 → MessageBox 提示
-        /// </summary>
-        public async void OpenImportPicker()
+        public Form ShowLoadingForm(string text)
         {
-            string filePath = ImportFileHelper.ShowOpenFileDialog();
-            if (string.IsNullOrEmpty(filePath)) return;
-
             // 简单 WinForms 加载窗（不依赖 WebView2 / JS），整个导入流程的兜底 loading
             var screen = Screen.FromPoint(Cursor.Position);
             var loadingForm = new Form
@@ -242,7 +231,7 @@ namespace SyraBex.Shared
                 screen.WorkingArea.Y + (screen.WorkingArea.Height - loadingForm.Height) / 2);
             var loadingLabel = new Label
             {
-                Text = "正在导入文件…",
+                Text = text,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Dock = DockStyle.Fill,
                 Font = new Font("Microsoft YaHei UI", 12f)
@@ -259,6 +248,23 @@ namespace SyraBex.Shared
             loadingForm.Show();
             loadingForm.Refresh();
             System.Windows.Forms.Application.DoEvents();
+            return loadingForm;
+        }
+
+        /// <summary>
+        /// 原生 WinForms 导入流程：
+        /// 1. OpenFileDialog 选文件
+        /// 2. 弹简单 loading 窗（导入失败 / 超时也会关闭）
+        /// 3. 在临时 WebView2 里取主站 cookie，复用 ImportFileHelper
+        /// 4. 创建成功 → 打开编辑器
+        /// 5. 任何失败 → MessageBox 提示
+        /// </summary>
+        public async void OpenImportPicker()
+        {
+            string filePath = ImportFileHelper.ShowOpenFileDialog();
+            if (string.IsNullOrEmpty(filePath)) return;
+
+            var loadingForm = ShowLoadingForm("正在导入文件…");
 
             var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
             try
