@@ -129,12 +129,14 @@ namespace SyraBex.Shared
 
         private static void LogTplNav(string msg) => AppendLog("tpl_nav.log", msg);
 
-        // 站点地址（SiteBaseUrl 或 syrabex.com 域）
-        private static bool IsSiteUrl(string url)
+        /// <summary>站点地址：与配置的 SiteBaseUrl 同协议、主机、端口，或主机为 syrabex.com 及其子域。</summary>
+        public static bool IsSiteUrl(string url)
         {
-            url = url ?? "";
-            return url.StartsWith(Config.SiteBaseUrl, StringComparison.OrdinalIgnoreCase)
-                || url.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0;
+            if (!Uri.TryCreate(url ?? "", UriKind.Absolute, out var u)) return false;
+            string host = u.Host.ToLowerInvariant();
+            return (Uri.TryCreate(Config.SiteBaseUrl, UriKind.Absolute, out var site)
+                    && Uri.Compare(u, site, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+                || host == "syrabex.com" || host.EndsWith(".syrabex.com", StringComparison.Ordinal);
         }
 
         // ======== 站点接口 ========

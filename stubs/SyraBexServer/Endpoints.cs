@@ -1,5 +1,5 @@
 // 替身（stand-in）：SyraBex 网站的 HTTP API（真站点在此无法访问）。
-// 本文件：登录页、账号、会员（恒为非会员，仅测试可改）、版本、统计、新建文件、导入、上传图片、编辑器页。
+// 本文件：登录页、首页、站点页面、账号、会员（恒为非会员，仅测试可改）、版本、统计、新建文件、导入、上传图片、编辑器页。
 // 接口约定见 /work/brief/SERVER_API.md。
 using System;
 using System.Collections.Generic;
@@ -41,7 +41,15 @@ namespace SyraBexServer
                     { "company", "" }, { "occupation", "" }, { "introduction", "" }, { "industry", "" }, { "orgs", new object[0] }
                 });
             c.SetCookie("token", token);
-            c.Html("已登录", "<p id=\"signed-in\">已登录：" + HtmlEncode(name) + "</p>");
+            // 像真站点一样登录后离开登录页（客户端据此核对登录态）：回到首页
+            c.Resp.Redirect(c.BaseUrl + "/");
+        }
+
+        [Route("GET", "/")]
+        static void HomePage(Ctx c)
+        {
+            string user = c.User;
+            c.Html("SyraBex", user == null ? "<p>未登录</p>" : "<p id=\"signed-in\">已登录：" + HtmlEncode(user) + "</p>");
         }
 
         [Route("GET", "/api/personal/login/out")]
@@ -214,6 +222,22 @@ namespace SyraBexServer
                 ? Path.Combine(DataDir, "users", parts[2], "uploads", parts[3]) : null;
             if (path == null || !File.Exists(path)) { c.Send(404, "text/plain", Utf8.GetBytes("not found")); return; }
             c.Send(200, "image/" + Path.GetExtension(path).TrimStart('.'), File.ReadAllBytes(path));
+        }
+
+        // ─── 站点页面：客户端导航去的页面，只有以页名为题的空页（无逻辑；支付恒为未支付） ──
+
+        [Route("GET", "/ai")]
+        [Route("GET", "/latex")]
+        [Route("GET", "/mermaid-ai")]
+        [Route("GET", "/dlgapi")]
+        [Route("GET", "/payment")]
+        [Route("GET", "/setting")]
+        [Route("GET", "/support")]
+        [Route("GET", "/template")]
+        static void SitePage(Ctx c)
+        {
+            string name = c.Path.Trim('/').Split('/')[0];
+            c.Html(name, "<h1>" + HtmlEncode(name) + "</h1>");
         }
 
         // ─── 编辑器页（WebView2 是替身不渲染，页面只显示文件名） ──

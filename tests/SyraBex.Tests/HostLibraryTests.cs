@@ -171,6 +171,7 @@ namespace SyraBex.Tests
                     ((dynamic)core.HostObjects["leavesite"]).cancel();
                 };
                 timer.Start();
+                Assert.False(ExternalNav.IsExternalUrl(Config.Url("template")));   // 配置的站点是自己的站
                 Assert.True(ExternalNav.IsExternalUrl("https://example.org/a"));
                 Assert.False(ExternalNav.ConfirmOpenExternal("https://example.org/a"));
                 Assert.Contains("example.org/a", html);

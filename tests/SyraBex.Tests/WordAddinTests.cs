@@ -32,7 +32,15 @@ namespace SyraBex.Tests
                 addin.FinishInitialization();
                 AddIn = (ThisAddIn)addin;
                 Ribbon = (ImageShell.RibbonImageShell)addin.RequestService(typeof(IRibbonExtensibility).GUID);
+                Ribbon.OnLoad(new RibbonUI());
             });
+        }
+
+        // 没有画出来的功能区：失效通知无需重画
+        private sealed class RibbonUI : IRibbonUI
+        {
+            public void Invalidate() { }
+            public void InvalidateControl(string ControlID) { }
         }
 
         /// 在加载项的 UI 线程上执行
@@ -185,6 +193,28 @@ namespace SyraBex.Tests
             _w.Ui(() => { _w.Ribbon.OnAction(new Button("BtnLogout")); return 0; });
             Assert.NotNull(_w.Wait(() => string.IsNullOrEmpty(_w.AddIn.LoginUserName) ? "" : null));
             Assert.Equal("登录", Label("BtnLoginMain"));
+        }
+
+        [Fact]
+        public void VipWhileSignedOut_LoginPageSignsIn_RibbonShowsUser_PayPageOpensOnce()
+        {
+            _w.Ui(() => { _w.Ribbon.OnAction(new Button("BtnLogout")); return 0; });
+            Assert.NotNull(_w.Wait(() => string.IsNullOrEmpty(_w.AddIn.LoginUserName) ? "" : null));
+            _w.Ui(() => { _w.Ribbon.OnAction(new Button("BtnVipMain")); return 0; });
+            var login = _w.Wait(() => Pages().FirstOrDefault(v => v.CoreWebView2.Source == Config.LoginUrl));
+            Assert.NotNull(login);
+            // 登录页提交表单：站点替身登录 alice 后离开登录页；其余全由加载项自己完成
+            _w.Ui(() => { login.CoreWebView2.Navigate(Config.LoginUrl + "?name=alice"); return 0; });
+            Assert.NotNull(_w.Wait(() => Label("BtnLoginMain") == "alice" ? "" : null));
+            Assert.NotNull(_w.Wait(() => login.IsDisposed ? "" : null));
+            // 登录后续跑暂存的「开通会员」：购买页只导航一次，不反复重载
+            var pay = _w.Wait(() => Pages().FirstOrDefault(v => v.CoreWebView2.Source.StartsWith(Config.Url("dlgapi"))));
+            Assert.NotNull(pay);
+            int navigations = 0;
+            _w.Ui(() => { pay.CoreWebView2.NavigationStarting += (s, e) => navigations++; return 0; });
+            Thread.Sleep(1500);
+            Assert.Equal(0, _w.Ui(() => { Application.DoEvents(); return navigations; }));
+            _w.Ui(() => { pay.FindForm().Close(); return 0; });
         }
 
         [Fact]

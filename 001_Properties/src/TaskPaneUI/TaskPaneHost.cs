@@ -366,7 +366,7 @@ namespace ImageShell.TaskPaneUI
                         string pageUrl = view.Source?.ToString() ?? "";
                         if (WebViewHostBase.IsLoginUrl(pageUrl))
                             ThisAddIn.ClearLoginState();
-                        else if (pageUrl.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                        else if (WebViewHostBase.IsSiteUrl(pageUrl))
                             Globals.ThisAddIn.CheckLoginStateAsync(view);
 
                         // 页面就绪后回放 AI 待发送提示词（WebView2 首次创建写 pending 的场景）。

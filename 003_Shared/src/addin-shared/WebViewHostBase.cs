@@ -214,7 +214,7 @@ namespace SyraBex.Shared
                             ClearLoginState();
                             RefreshLoginButton();
                         }
-                        else if (cur.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                        else if (IsSiteUrl(cur))
                         {
                             CheckLoginStateAsync(core);
                         }

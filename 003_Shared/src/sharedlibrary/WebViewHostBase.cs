@@ -146,7 +146,7 @@ namespace SyraBex.Shared
 						{
                             string src = navArgs.Uri ?? "";
 
-                            if (src.StartsWith("https://www.syrabex.com/dlgapi", StringComparison.OrdinalIgnoreCase))
+                            if (src.StartsWith(Config.Url("dlgapi"), StringComparison.OrdinalIgnoreCase))
                             {
                                 return false;
                             }
@@ -193,7 +193,7 @@ namespace SyraBex.Shared
 					{
 						try {
                             string sHost = wv?.CoreWebView2?.Source?.ToString() ?? "";
-                            if (sHost.Length > 0 && !sHost.StartsWith("https://www.syrabex.com/dlgapi", StringComparison.OrdinalIgnoreCase)) {
+                            if (sHost.Length > 0 && !sHost.StartsWith(Config.Url("dlgapi"), StringComparison.OrdinalIgnoreCase)) {
                                 if (ExternalNav.IsExternalUrl(sHost))
                                 {
                                     ExternalNav.ConfirmExternalNav(sHost, wv.FindForm());
@@ -205,7 +205,7 @@ namespace SyraBex.Shared
                                 try { wv.CoreWebView2.Navigate(url); } catch { }
                                 return;
                             }
-                            if (sHost.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) < 0 || sHost.IndexOf("/login", StringComparison.OrdinalIgnoreCase) >= 0) return;
+                            if (!IsSiteUrl(sHost) || sHost.IndexOf("/login", StringComparison.OrdinalIgnoreCase) >= 0) return;
                             await CheckLoginStateAsync(wv.CoreWebView2);
 						}
 						catch { }
@@ -252,7 +252,7 @@ namespace SyraBex.Shared
 					try
 					{
 						var src = wv?.CoreWebView2?.Source?.ToString() ?? "";
-						if (src.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0 && src.IndexOf("/login", StringComparison.OrdinalIgnoreCase) < 0)
+						if (IsSiteUrl(src) && src.IndexOf("/login", StringComparison.OrdinalIgnoreCase) < 0)
 							await CheckLoginStateAsync(wv.CoreWebView2);
 					}
 					catch { }
@@ -285,7 +285,7 @@ namespace SyraBex.Shared
 					try
 					{
 						var src = wv?.CoreWebView2?.Source?.ToString() ?? "";
-						if (src.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0 && !IsLoginUrl(src))
+						if (IsSiteUrl(src) && !IsLoginUrl(src))
 						{
 							try { await CheckLoginStateAsync(wv.CoreWebView2); } catch { }
 							try { _info.InvalidateRibbonAll?.Invoke(); } catch { }

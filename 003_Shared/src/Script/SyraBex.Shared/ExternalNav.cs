@@ -41,7 +41,7 @@ namespace SyraBex.Shared
                 Uri uri = new Uri(url);
                 if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return true;
                 string host = uri.Host.ToLowerInvariant();
-                return host == "syrabex.com" || host.EndsWith(".syrabex.com", StringComparison.Ordinal);
+                return host == "syrabex.com" || host.EndsWith(".syrabex.com", StringComparison.Ordinal) || WebViewHostBase.IsSiteUrl(url);
             }
             catch { return true; }
         }

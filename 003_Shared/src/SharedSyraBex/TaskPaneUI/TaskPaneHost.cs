@@ -477,7 +477,7 @@ namespace SyraBex.Shared.TaskPaneUI
                             try { ((WebViewHost.Current as WebViewHostBase))?.RefreshLoginButton(); } catch { }
                         }
                         // 仅真实 syrabex.com 页面才做「远端是否已登录」校验
-                        else if (!string.IsNullOrEmpty(loadedUrl) && loadedUrl.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                        else if (!string.IsNullOrEmpty(loadedUrl) && WebViewHostBase.IsSiteUrl(loadedUrl))
                             await WebViewHost.Current.CheckLoginStateAsync(core);
 
                         // AI 模式下若有待注入提示词，自动注入。

@@ -53,7 +53,7 @@ namespace SyraBex.Shared
                     try
                     {
                         var src = cw.Source?.ToString() ?? "";
-                        if (src.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0
+                        if (IsSiteUrl(src)
                             && src.IndexOf("/login", StringComparison.OrdinalIgnoreCase) < 0)
                             _ = this.CheckLoginStateAsync(cw);
                     }
@@ -289,7 +289,7 @@ namespace SyraBex.Shared
                             }));
                             return;
                         }
-                        if (navState == 2 && !IsLoginUrl(src) && src.IndexOf("syrabex.com", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (navState == 2 && !IsLoginUrl(src) && IsSiteUrl(src))
                         {
                             form.BeginInvoke(new Action(async () =>
                             {
