@@ -1,5 +1,5 @@
 // 替身（stand-in）：SyraBex 网站的 HTTP API（真站点在此无法访问）。
-// 本文件：登录页、首页、站点页面、账号、会员（恒为非会员，仅测试可改）、版本、统计、新建文件、导入、上传图片、编辑器页。
+// 本文件：登录页、首页、站点页面、账号、会员（恒为非会员，仅测试可改）、版本、下载文件、统计、新建文件、导入、上传图片、编辑器页。
 // 接口约定见 /work/brief/SERVER_API.md。
 using System;
 using System.Collections.Generic;
@@ -116,6 +116,16 @@ namespace SyraBexServer
             var v = ReadJson(Path.Combine(DataDir, "version.json"));
             if (v == null) c.Reply(404, "暂无版本信息");
             else c.Ok(v);
+        }
+
+        /// <summary>安装包等下载文件：&lt;data&gt;/downloads/&lt;文件名&gt;（version.json 的 downUrl 可指向这里）。</summary>
+        [Route("GET", "/downloads/*")]
+        static void Download(Ctx c)
+        {
+            string name = c.LastSegment;
+            string path = Path.Combine(DataDir, "downloads", name);
+            if (!IsSafeName(Path.GetFileNameWithoutExtension(name)) || !File.Exists(path)) { c.Send(404, "text/plain", Utf8.GetBytes("not found")); return; }
+            c.Send(200, "application/octet-stream", File.ReadAllBytes(path));
         }
 
         [Route("POST", "/api/personal/analytics/track")]

@@ -60,14 +60,15 @@ namespace SyraBex.Tests
         }
 
         [Fact]
-        public void About_CheckUpdate_ReportsServerVersion()
+        public void About_CheckUpdate_ReportsServerVersion_PageClosesDialog()
         {
             UiThread.Run(() =>
             {
-                var host = NewHost();
-                var wv = NewPage(host);
-                var bridge = new AboutBridge(new Form());
-                bridge.Attach(wv.CoreWebView2);
+                NewHost();
+                AboutDialog.ShowAbout();
+                var wv = FindWebView(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.About));
+                UiThread.PumpUntil(() => wv.CoreWebView2 != null);
+                var bridge = (AboutBridge)wv.CoreWebView2.HostObjects["about"];
 
                 File.WriteAllText(Path.Combine(_site.DataDir, "version.json"),
                     "{\"version\":\"9.9.9.9\",\"downUrl\":\"" + _site.BaseUrl + "/download\",\"versionContent\":\"新功能\",\"forcedUpdate\":false,\"miniVersion\":\"\",\"publishStatus\":\"2\"}");
@@ -79,6 +80,9 @@ namespace SyraBex.Tests
                 bridge.checkUpdate();
                 UiThread.PumpUntil(() => wv.CoreWebView2.ExecutedScripts.Any(s => s.Contains("检查更新失败")));
                 Assert.Contains(wv.CoreWebView2.ExecutedScripts, s => s.Contains("检查更新失败"));
+
+                bridge.close();   // 页面上的关闭按钮
+                Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.About));
             });
         }
 

@@ -60,10 +60,11 @@ namespace SyraBex.Tests
         [Fact]
         public void MindManager_TopicsTasksAndNotes()
         {
-            const string xml = "<Map><OneTopic><Topic><Text PlainText=\"Launch\"/><SubTopics>"
-                + "<Topic><Text PlainText=\"Design\"/><Task><TaskPriority>urn:mindjet:Prio1</TaskPriority><TaskPercentage>50</TaskPercentage></Task>"
-                + "<NotesGroup><NotesXhtmlData><PreviewPlainText>draft</PreviewPlainText></NotesXhtmlData></NotesGroup></Topic>"
-                + "<Topic><Text>Build</Text></Topic></SubTopics></Topic></OneTopic></Map>";
+            // 同真文件：元素都在 ap: 命名空间里
+            const string xml = "<ap:Map xmlns:ap=\"http://schemas.mindjet.com/MindManager/Application/2003\"><ap:OneTopic><ap:Topic><ap:Text PlainText=\"Launch\"/><ap:SubTopics>"
+                + "<ap:Topic><ap:Text PlainText=\"Design\"/><ap:Task><ap:TaskPriority>urn:mindjet:Prio1</ap:TaskPriority><ap:TaskPercentage>50</ap:TaskPercentage></ap:Task>"
+                + "<ap:NotesGroup><ap:NotesXhtmlData><ap:PreviewPlainText>draft</ap:PreviewPlainText></ap:NotesXhtmlData></ap:NotesGroup></ap:Topic>"
+                + "<ap:Topic><ap:Text>Build</ap:Text></ap:Topic></ap:SubTopics></ap:Topic></ap:OneTopic></ap:Map>";
             var ms = new MemoryStream();
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
             using (var w = new StreamWriter(zip.CreateEntry("Document.xml").Open()))

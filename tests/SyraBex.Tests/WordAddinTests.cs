@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -272,6 +273,60 @@ namespace SyraBex.Tests
             string url = _w.Wait(() => Pages().Select(v => v.CoreWebView2.Source).FirstOrDefault(s => s.Contains("/mindmap/") && !before.Contains(s)));
             Assert.NotNull(url);
             CloseEditor(url);
+        }
+    }
+    /// 启动时的无感更新：站点有新版本与安装包时，加载项启动后在后台下好（留待下次启动安装）；开关关掉时不下载。
+    /// 每次启动在自己的 AppDomain 里（加载项的宿主是进程级静态量）。
+    [Collection("site")]
+    public class AutoUpdateAtStartupTests
+    {
+        public sealed class Starter : MarshalByRefObject
+        {
+            public override object InitializeLifetimeService() => null;
+            public void Start() => new StartedWordAddin();
+        }
+
+        private readonly SiteServer _site;
+        public AutoUpdateAtStartupTests(SiteServer site) { _site = site; }
+
+        private static void StartAddin()
+        {
+            var domain = AppDomain.CreateDomain("Word" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            ((Starter)domain.CreateInstanceAndUnwrap(typeof(Starter).Assembly.FullName, typeof(Starter).FullName)).Start();
+        }
+
+        [Fact]
+        public void Startup_DownloadsNewerVersion_OnlyWithSwitchOn()
+        {
+            const string ver = "99.1.0.0";
+            string pending = Path.Combine(WebViewHostBase.DataDirectory, "pending_update.json");
+            string updates = Path.Combine(WebViewHostBase.DataDirectory, "updates", ver);
+            var setup = new byte[] { 0x4d, 0x5a, 0x90, 0x00, 0x03 };
+            File.Delete(pending);
+            Directory.CreateDirectory(Path.Combine(_site.DataDir, "downloads"));
+            File.WriteAllBytes(Path.Combine(_site.DataDir, "downloads", "setup.exe"), setup);
+            File.WriteAllText(Path.Combine(_site.DataDir, "version.json"), "{\"version\":\"" + ver + "\",\"downUrl\":\"" + _site.BaseUrl
+                + "/downloads/setup.exe\",\"versionContent\":\"新功能\",\"forcedUpdate\":false,\"miniVersion\":\"\",\"publishStatus\":\"2\"}");
+            try
+            {
+                WebViewHostBase.WriteAutoUpdateEnabled(false);
+                StartAddin();
+                Thread.Sleep(1500);
+                Assert.False(File.Exists(pending));
+
+                WebViewHostBase.WriteAutoUpdateEnabled(true);
+                StartAddin();
+                for (int i = 0; i < 150 && !File.Exists(pending); i++) Thread.Sleep(100);
+                Assert.Equal(setup, File.ReadAllBytes(Path.Combine(updates, "setup.exe")));
+                Assert.Contains(ver, File.ReadAllText(pending));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(_site.DataDir, "version.json"));
+                File.Delete(pending);
+                if (Directory.Exists(updates)) Directory.Delete(updates, true);
+                WebViewHostBase.WriteAutoUpdateEnabled(true);
+            }
         }
     }
 }

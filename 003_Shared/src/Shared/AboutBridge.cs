@@ -11,10 +11,11 @@ namespace SyraBex.Shared
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDual)]
     public class AboutBridge
     {
-        private readonly Form _form;
+        private Form _form;
         private CoreWebView2 _core;
         public AboutBridge(Form form) { _form = form; }
         internal void Attach(CoreWebView2 core) { _core = core; }
+        internal void SetForm(Form form) { _form = form; }
 
         public void close() { _form?.Close(); }
 

@@ -35,6 +35,7 @@ namespace SyraBex.Shared
                 MaskOpacity = 0.0,
                 Html = BuildHtml(),
                 HostObject = ("about", bridge),
+                OnFormCreated = f => bridge.SetForm(f),
                 OnWebViewReady = wv =>
                 {
                     bridge.Attach(wv.CoreWebView2);

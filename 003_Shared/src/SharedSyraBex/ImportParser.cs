@@ -313,6 +313,8 @@ namespace SyraBex.Shared
                     xmlContent = reader.ReadToEnd();
 
                 var doc = XDocument.Parse(xmlContent);
+                // 元素都在 ap: 命名空间里：去掉命名空间，按本地名匹配
+                foreach (var e in doc.Descendants()) e.Name = e.Name.LocalName;
 
                 var root = NewDef();
 

@@ -6,7 +6,7 @@ namespace SyraBex
 {
     public sealed partial class ThisAddIn
     {
-        // 加载项启动：建宿主（WebView2 弹窗、登录态、脚本桥），登记为全局宿主，挂 Word 事件、划选浮动栏与强更检查
+        // 加载项启动：建宿主（WebView2 弹窗、登录态、脚本桥），登记为全局宿主，挂 Word 事件、划选浮动栏、强更检查与无感更新
         void ThisAddIn_Startup(object sender, System.EventArgs e)
         {
             _host = new WebViewHostBase(new WebViewHostBase.HostInfo
@@ -36,6 +36,9 @@ namespace SyraBex
             WebViewHostBase.LoginAction += OnLoginSuccessForAi;
             AnalyticsTracker.TrackStartup();
             CheckForceUpdateAsync();
+            // 无感更新：上次启动已下载好的安装包先装；再在后台检查并下载新版本（失败不影响启动）
+            AutoUpdate.TriggerInstall();
+            _ = AutoUpdate.CheckAndDownloadAsync(GetCurrentVersionString());
         }
 
         void ThisAddIn_Shutdown(object sender, System.EventArgs e)

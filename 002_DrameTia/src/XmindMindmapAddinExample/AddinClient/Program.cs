@@ -57,6 +57,9 @@ namespace SyraBex.AddinClient
             WebViewDialog.Host = host;
             var shell = new MainForm(host);
             host.Shell = shell;
+            // 无感更新：上次启动已下载好的安装包先装；再在后台检查并下载新版本（失败不影响启动）
+            AutoUpdate.TriggerInstall();
+            _ = AutoUpdate.CheckAndDownloadAsync(host.GetCurrentVersionString());
 
             SingleInstance.StartServer(file =>
             {
