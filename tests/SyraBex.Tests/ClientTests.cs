@@ -14,7 +14,7 @@ namespace SyraBex.Tests
 {
     /// 客户端 DrameTia：按 Program.Main 起第一个实例（未登录 → 登录窗 → 经站点替身登录后显示主窗口），
     /// 再测第二次启动经管道转交的 --quick-new、关闭编辑页签的改名提示、FreeMind 文件导入、
-    /// 工作台模板新建、打开本地 .pos 进本地编辑页签并保存、关窗进托盘后再次启动唤回。
+    /// 工作台模板新建、工作台内嵌 AI 面板、打开本地 .pos 进本地编辑页签并保存、关窗进托盘后再次启动唤回。
     /// 客户端跑在自己的 AppDomain：Mono 的 WinForms 同步上下文、共享库的宿主与登录态都是进程级静态量，不与加载项测试混用。
     [Collection("site")]
     public class ClientTests
@@ -44,6 +44,9 @@ namespace SyraBex.Tests
 
         [Fact]
         public void WorkbenchUseTemplate_OpensEditorTab() => _client.WorkbenchUseTemplate();
+
+        [Fact]
+        public void WorkbenchAiEntry_ShowsAiBoard_OtherSectionHidesIt() => _client.WorkbenchAiBoard();
 
         [Fact]
         public void SecondLaunch_LocalPosFile_OpensLocalTabThatSaves() => _client.OpenLocalPos();
@@ -139,6 +142,21 @@ namespace SyraBex.Tests
             OnUi(() => wb.WebView.CoreWebView2.RaiseWebMessageReceived("{\"__poRpc\":1,\"id\":1,\"host\":\"tplib\",\"method\":\"CreateTemplateFromUse\",\"args\":["
                 + new JavaScriptSerializer().Serialize("{\"chartId\":\"tpl-client\",\"kind\":\"flow\",\"category\":\"flowbase\"}") + "]}"));
             WaitEditorTab(WaitNewFile(before), "diagraming");
+        }
+
+        public void WorkbenchAiBoard()
+        {
+            var wb = Tabs().Single(t => t.IsWorkbench);
+            OnUi(() => Shell.ActivateWorkbench());
+            Wait(() => wb.WebView?.CoreWebView2?.Html?.Contains("aiboard") == true, "工作台页签载入模板库页");
+            // 页面点「AI 绘图」：AI 页（hide_left）在工作台页签的内嵌面板里打开
+            OnUi(() => wb.WebView.CoreWebView2.RaiseWebMessageReceived("{\"op\":\"aiboard\",\"show\":true}"));
+            // Mono 的 WinForms 没有 Control.DeviceDpi：面板定位（LayoutWorkbenchBoard）在这里跑不起来，面板只在有它的运行时上显示
+            bool layoutRuns = typeof(System.Windows.Forms.Control).GetProperty("DeviceDpi") != null;
+            Wait(() => wb.BoardWebView?.CoreWebView2?.Source == Config.AiUrl + "?hide_left" && (!layoutRuns || wb.BoardHost.Visible), "内嵌 AI 面板显示 AI 页");
+            // 页面切到别的栏目：面板收起
+            OnUi(() => wb.WebView.CoreWebView2.RaiseWebMessageReceived("{\"op\":\"aiboard\",\"show\":false}"));
+            Wait(() => !wb.BoardHost.Visible, "内嵌 AI 面板收起");
         }
 
         public void OpenLocalPos()

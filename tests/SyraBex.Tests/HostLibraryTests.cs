@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SyraBex.Tests
 {
-    /// 库的宿主：登录态、关于/检查更新、设置开关、下载结果选择、账户卡片、离站确认、保存更改确认（经 WebView2 替身与站点替身）
+    /// 库的宿主：登录态、关于/检查更新、设置开关、下载结果选择、账户卡片、离站确认、找客户端、保存更改确认（经 WebView2 替身与站点替身）
     [Collection("site")]
     public class HostLibraryTests
     {
@@ -181,6 +181,14 @@ namespace SyraBex.Tests
                 Assert.Contains("example.org/a", html);
                 Assert.Null(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.LeaveConfirm));
             });
+        }
+
+        [Fact]
+        public void OpenClient_FindsClientBuiltBesideAddin()
+        {
+            // 没登记过客户端（测试里的客户端实例登记的是测试宿主程序）：按可执行文件名在加载项旁边找到客户端
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\SyraBexAddin", false);
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyraBexAddinClient.exe"), ClientLauncher.ResolveExePath());
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using SyraBex.Shared;
@@ -10,6 +12,7 @@ namespace SyraBex.AddinClient
     /// 工作台导航：站点「我的文件」页地址 ↔ 工作台导航键；页签内的站内跳转由宿主接管——
     /// 去「我的文件」切到工作台页签定位，工作台页 / AI 页里打开的文档进新页签。
     /// 宿主自己发起的导航先 ExpectHostNavigation 登记，放行一次。
+    /// 工作台页的「AI 绘图」在页签的内嵌 AI 面板里打开，页面切到别的栏目时收起。
     /// </summary>
     internal static class WorkbenchNav
     {
@@ -63,6 +66,24 @@ namespace SyraBex.AddinClient
                 }
                 catch (Exception ex) { ClientHost.Log("页签导航接管失败: " + ex.Message); }
             };
+            if (!workbench) return;
+            core.WebMessageReceived -= OnWorkbenchMessage;
+            core.WebMessageReceived += OnWorkbenchMessage;
+        }
+
+        /// <summary>工作台页消息 {op:'aiboard', show}：显示（AI 页带 hide_left）或收起内嵌 AI 面板。</summary>
+        private static void OnWorkbenchMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            try
+            {
+                var m = new JavaScriptSerializer().DeserializeObject(e.WebMessageAsJson) as Dictionary<string, object>;
+                var shell = (WebViewHost.Current as ClientHost)?.Shell;
+                if (m == null || shell == null || !m.TryGetValue("op", out var op) || !"aiboard".Equals(op)) return;
+                if (m.TryGetValue("show", out var show) && true.Equals(show))
+                    shell.ShowWorkbenchAiBoard(Config.AiUrl + (Config.AiUrl.IndexOf('?') >= 0 ? "&" : "?") + "hide_left");
+                else shell.HideWorkbenchAiBoard();
+            }
+            catch (Exception ex) { ClientHost.Log("工作台 AI 面板消息处理失败: " + ex.Message); }
         }
 
         private static bool TakeExpected(CoreWebView2 core, string url)

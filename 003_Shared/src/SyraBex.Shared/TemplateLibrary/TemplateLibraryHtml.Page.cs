@@ -206,7 +206,10 @@ function showIcons(kw, page) {
   });
 }
 // ── 导航 ──
+// 客户端：「AI 绘图」在工作台页签的内嵌面板里打开；切到别的栏目时收起
+function aiBoard(show) { chrome.webview.postMessage({ op: 'aiboard', show: show }); }
 function go(key, keep) {
+  if (CLIENT) aiBoard(false);
   key = key || 'recent'; var base = key.split(':')[0], arg = key.substring(base.length + 1);
   if (base.indexOf('mind') === 0) base = 'mind';
   cur.nav = base === 'file' ? 'mine' : base;
@@ -228,7 +231,7 @@ function go(key, keep) {
 }
 window.__poNavTo = go;
 [].forEach.call(document.querySelectorAll('nav a[data-nav]'), function (a) { a.onclick = function () { go(a.getAttribute('data-nav')); }; });
-document.getElementById('toolAi').onclick = function () { tp('OpenAiCreate', 'ai', ''); };
+document.getElementById('toolAi').onclick = function () { if (CLIENT) aiBoard(true); else tp('OpenAiCreate', 'ai', ''); };
 document.getElementById('toolMermaid').onclick = function () { tp('OpenTool', 'mermaid'); };
 document.getElementById('toolLatex').onclick = function () { tp('OpenTool', 'latex'); };
 if (CLIENT) document.getElementById('iconNav').style.display = 'none';
