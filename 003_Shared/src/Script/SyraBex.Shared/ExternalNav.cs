@@ -32,7 +32,7 @@ namespace SyraBex.Shared
             public bool Ok;
         }
 
-        /// <summary>处理过的站：syrabex.com 及其子域。其余一律算外链。</summary>
+        /// <summary>处理过的站：配置的站点、syrabex.com 及其子域（WebViewHostBase.IsSiteUrl）。其余一律算外链。</summary>
         public static bool IsSyraBexSite(string url)
         {
             if (string.IsNullOrEmpty(url)) return true;
@@ -40,8 +40,7 @@ namespace SyraBex.Shared
             {
                 Uri uri = new Uri(url);
                 if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return true;
-                string host = uri.Host.ToLowerInvariant();
-                return host == "syrabex.com" || host.EndsWith(".syrabex.com", StringComparison.Ordinal) || WebViewHostBase.IsSiteUrl(url);
+                return WebViewHostBase.IsSiteUrl(url);
             }
             catch { return true; }
         }

@@ -103,8 +103,7 @@ namespace SyraBex.AddinClient
             {
                 var u = new Uri(url, UriKind.Absolute);
                 if (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps) return false;
-                var host = u.Host.ToLowerInvariant();
-                if (host != "syrabex.com" && !host.EndsWith(".syrabex.com", StringComparison.Ordinal) && !SyraBex.Shared.WebViewHostBase.IsSiteUrl(url)) return false;
+                if (!SyraBex.Shared.WebViewHostBase.IsSiteUrl(url)) return false;
                 var p = u.AbsolutePath.ToLowerInvariant();
                 while (p.Length > 1 && p.EndsWith("/", StringComparison.Ordinal)) p = p.Substring(0, p.Length - 1);
                 path = p;
