@@ -1,6 +1,6 @@
 // 替身（stand-in）：SyraBex 网站的 HTTP API（真站点在此无法访问）。
 // 本文件：登录页、首页、站点页面、账号、会员（恒为非会员，仅测试可改）、版本、下载文件、统计、新建文件、导入、上传图片、编辑器页。
-// 接口约定见 /work/brief/SERVER_API.md。
+// 接口见 README「The site stand-in」一节。
 using System;
 using System.Collections.Generic;
 using System.IO;

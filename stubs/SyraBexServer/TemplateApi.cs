@@ -1,7 +1,7 @@
 // 替身（stand-in）：SyraBex 网站的绘图工作台接口（真站点在此无法访问）——客户端 TemplateApi 与 IconLibraryBridge 调用的全部接口。
 // 模板：<data>/templates/<id>.json {id, name, type, definition, price?, vip?, tags?, cloneCount?, likeCount?, owner?}；
 // 文件夹：<user>/folders/<id>.json；模板使用/收藏/点赞与快捷访问：<user>/workbench.json；订单：<data>/orders/<uuid>.json（恒为未支付）；
-// 图标：<data>/icons/<分组>/<名字>.svg|png。接口约定见 /work/brief/SERVER_API.md「Template library」一节。
+// 图标：<data>/icons/<分组>/<名字>.svg|png。接口见 README「The site stand-in」一节。
 using System;
 using System.Collections;
 using System.Collections.Generic;
