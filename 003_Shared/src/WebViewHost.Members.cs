@@ -455,7 +455,8 @@ namespace SyraBex.Shared
             catch { }
         }
 
-        private static WebView2 WebViewOf(Control c)
+        /// <summary>控件树里的第一个 WebView2（含 c 自身）；没有时为 null。</summary>
+        internal static WebView2 WebViewOf(Control c)
         {
             if (c == null) return null;
             if (c is WebView2) return (WebView2)c;
@@ -474,8 +475,7 @@ namespace SyraBex.Shared
         {
             InvokeOnUiThread(() =>
             {
-                Form f = WorkbenchFormOrNull();
-                if (f == null || f.IsDisposed) lock (_formsLock) f = _openWebViewForms.LastOrDefault(x => !x.IsDisposed);
+                Form f = FrontWebViewForm();
                 if (f != null) try { ActivateForm(f); } catch { }
             });
         }
@@ -485,10 +485,16 @@ namespace SyraBex.Shared
         {
             InvokeOnUiThread(() =>
             {
-                Form f = WorkbenchFormOrNull();
-                if (f == null || f.IsDisposed) lock (_formsLock) f = _openWebViewForms.LastOrDefault(x => !x.IsDisposed);
-                try { WebViewOf(f)?.CoreWebView2?.PostWebMessageAsJson(json); } catch { }
+                try { WebViewOf(FrontWebViewForm())?.CoreWebView2?.PostWebMessageAsJson(json); } catch { }
             });
+        }
+
+        // 工作台窗口；没有时取最近打开的浏览窗口
+        private static Form FrontWebViewForm()
+        {
+            Form f = WorkbenchFormOrNull();
+            if (f == null || f.IsDisposed) lock (_formsLock) f = _openWebViewForms.LastOrDefault(x => !x.IsDisposed);
+            return f;
         }
 
         // ---- 文件关联：分组与注册表读写在 FileAssociation，目标为已安装的客户端 ----

@@ -123,9 +123,7 @@ namespace SyraBexServer
         static void Download(Ctx c)
         {
             string name = c.LastSegment;
-            string path = Path.Combine(DataDir, "downloads", name);
-            if (!IsSafeName(Path.GetFileNameWithoutExtension(name)) || !File.Exists(path)) { c.Send(404, "text/plain", Utf8.GetBytes("not found")); return; }
-            c.Send(200, "application/octet-stream", File.ReadAllBytes(path));
+            c.SendFile(IsSafeName(Path.GetFileNameWithoutExtension(name)) ? Path.Combine(DataDir, "downloads", name) : null, "application/octet-stream");
         }
 
         [Route("POST", "/api/personal/analytics/track")]
@@ -230,8 +228,7 @@ namespace SyraBexServer
             var parts = c.Path.Split('/').Select(Uri.UnescapeDataString).ToArray();   // "", uploads, user, file
             string path = parts.Length == 4 && IsSafeName(parts[2]) && IsSafeName(Path.GetFileNameWithoutExtension(parts[3]))
                 ? Path.Combine(DataDir, "users", parts[2], "uploads", parts[3]) : null;
-            if (path == null || !File.Exists(path)) { c.Send(404, "text/plain", Utf8.GetBytes("not found")); return; }
-            c.Send(200, "image/" + Path.GetExtension(path).TrimStart('.'), File.ReadAllBytes(path));
+            c.SendFile(path, "image/" + Path.GetExtension(path ?? "").TrimStart('.'));
         }
 
         // ─── 站点页面：客户端导航去的页面，只有以页名为题的空页（无逻辑；支付恒为未支付） ──

@@ -309,6 +309,13 @@ namespace SyraBexServer
             Resp.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
+        /// <summary>回文件内容；path 为空或文件不存在时回 404。</summary>
+        public void SendFile(string path, string contentType)
+        {
+            if (path == null || !File.Exists(path)) Send(404, "text/plain", Server.Utf8.GetBytes("not found"));
+            else Send(200, contentType, File.ReadAllBytes(path));
+        }
+
         public void SetCookie(string name, string value, bool expire = false)
         {
             Resp.AppendHeader("Set-Cookie", name + "=" + value + "; Path=/" + (expire ? "; Expires=Thu, 01 Jan 1970 00:00:00 GMT" : ""));

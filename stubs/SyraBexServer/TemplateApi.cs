@@ -594,8 +594,7 @@ namespace SyraBexServer
             string root = Path.Combine(DataDir, "icons");
             string path = parts.Length == 4 && parts[2].IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && parts[3].IndexOfAny(Path.GetInvalidFileNameChars()) < 0
                 && parts[2] != ".." && IsIconFile(parts[3]) ? Path.Combine(root, parts[2], parts[3]) : null;
-            if (path == null || !File.Exists(path)) { c.Send(404, "text/plain", Utf8.GetBytes("not found")); return; }
-            c.Send(200, path.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) ? "image/svg+xml" : "image/png", File.ReadAllBytes(path));
+            c.SendFile(path, path != null && path.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) ? "image/svg+xml" : "image/png");
         }
     }
 }

@@ -66,7 +66,7 @@ namespace SyraBex.Tests
             {
                 NewHost();
                 AboutDialog.ShowAbout();
-                var wv = FindWebView(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.About));
+                var wv = WebViewHostBase.WebViewOf(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.About));
                 UiThread.PumpUntil(() => wv.CoreWebView2 != null);
                 var bridge = (AboutBridge)wv.CoreWebView2.HostObjects["about"];
 
@@ -107,19 +107,14 @@ namespace SyraBex.Tests
                 NewHost();
                 var choices = new System.Collections.Generic.List<DownloadResultChoice>();
                 string html = null;
-                var deadline = DateTime.Now.AddSeconds(15);
-                // 弹窗是模态的：在它的消息循环里由计时器充当页面——先点「插入」，回调拿到后再点「关闭」
-                var timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (o, e) =>
+                // 先点「插入」，回调拿到后再点「关闭」
+                var timer = ActAsPage(WebViewDialog.MutexCategory.Download, core =>
                 {
-                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download);
-                    var core = FindWebView(form)?.CoreWebView2;
-                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
-                    if (core?.Html == null) return;
-                    if (html == null) { html = core.Html; core.RaiseWebMessageReceived("\"insert\""); }
-                    else if (choices.Count > 0) { timer.Stop(); core.RaiseWebMessageReceived("\"close\""); }
-                };
-                timer.Start();
+                    if (html == null) { html = core.Html; core.RaiseWebMessageReceived("\"insert\""); return false; }
+                    if (choices.Count == 0) return false;
+                    core.RaiseWebMessageReceived("\"close\"");
+                    return true;
+                });
                 DownloadResultDialog.ShowDownloadResult("图.png", true, c => { choices.Add(c); return false; });
                 UiThread.PumpUntil(() => !timer.Enabled && WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.Download) == null);
 
@@ -140,7 +135,7 @@ namespace SyraBex.Tests
                 Run(host.CheckLoginStateAsync(wv.CoreWebView2));
                 var before = Application.OpenForms.Cast<Form>().ToList();
                 AccountCardHtml.ShowCard();
-                var core = FindWebView(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.AccountCenter))?.CoreWebView2;
+                var core = WebViewHostBase.WebViewOf(WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.AccountCenter))?.CoreWebView2;
                 UiThread.PumpUntil(() => core?.Html != null);
 
                 Assert.Contains("erin", core.Html);
@@ -162,19 +157,12 @@ namespace SyraBex.Tests
             {
                 NewHost();
                 string html = null;
-                var deadline = DateTime.Now.AddSeconds(15);
-                var timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (o, e) =>
+                ActAsPage(WebViewDialog.MutexCategory.LeaveConfirm, core =>
                 {
-                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.LeaveConfirm);
-                    var core = FindWebView(form)?.CoreWebView2;
-                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
-                    if (core?.Html == null) return;
-                    timer.Stop();
                     html = core.Html;
                     ((dynamic)core.HostObjects["leavesite"]).cancel();
-                };
-                timer.Start();
+                    return true;
+                });
                 Assert.False(ExternalNav.IsExternalUrl(Config.Url("template")));   // 配置的站点是自己的站
                 Assert.True(ExternalNav.IsExternalUrl("https://example.org/a"));
                 Assert.False(ExternalNav.ConfirmOpenExternal("https://example.org/a"));
@@ -198,18 +186,11 @@ namespace SyraBex.Tests
             {
                 NewHost();
                 var dir = Path.Combine(Path.GetTempPath(), "sbx-save");
-                var deadline = DateTime.Now.AddSeconds(15);
-                var timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (o, e) =>
+                ActAsPage(WebViewDialog.MutexCategory.SaveChangesConfirm, core =>
                 {
-                    var form = WebViewDialog.GetCategoryForm(WebViewDialog.MutexCategory.SaveChangesConfirm);
-                    var core = FindWebView(form)?.CoreWebView2;
-                    if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
-                    if (core?.Html == null) return;
-                    timer.Stop();
                     core.RaiseWebMessageReceived("{\"op\":\"save\",\"name\":\"流程2\",\"mode\":\"local\"}");
-                };
-                timer.Start();
+                    return true;
+                });
                 var choice = EmbedConfirmDialogs.AskSaveChanges(new EmbedConfirmDialogs.SaveChangesConfirmRequest
                     { FileName = "流程", NameReadOnly = false, Directory = dir, Extension = "posf" });
 
@@ -220,12 +201,22 @@ namespace SyraBex.Tests
             });
         }
 
-        private static WebView2 FindWebView(Control c)
+        // 模态弹窗在自己的消息循环里等页面：计时器充当页面，弹窗页载入后每 50ms 调一次 step，step 返回 true 即停；15 秒未完则关窗
+        private static System.Windows.Forms.Timer ActAsPage(WebViewDialog.MutexCategory category, Func<Microsoft.Web.WebView2.Core.CoreWebView2, bool> step)
         {
-            if (c == null) return null;
-            if (c is WebView2 w) return w;
-            foreach (Control child in c.Controls) { var f = FindWebView(child); if (f != null) return f; }
-            return null;
+            var deadline = DateTime.Now.AddSeconds(15);
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (o, e) =>
+            {
+                var form = WebViewDialog.GetCategoryForm(category);
+                var core = WebViewHostBase.WebViewOf(form)?.CoreWebView2;
+                if (DateTime.Now > deadline) { timer.Stop(); form?.Close(); return; }
+                if (core?.Html == null) return;
+                timer.Stop();
+                if (!step(core)) timer.Start();
+            };
+            timer.Start();
+            return timer;
         }
     }
 }

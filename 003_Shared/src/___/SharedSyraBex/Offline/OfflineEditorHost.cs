@@ -211,21 +211,12 @@ namespace SyraBex.Shared.Offline {
                 BeginContainerClose(form, c.Core, null, null);
             };
             form.FormClosed += (s, e) => OnContainerDisposed(form);
-            var wv = FindWebView(form);
+            var wv = WebViewHostBase.WebViewOf(form);
             if (wv?.CoreWebView2 != null) Attach(c, wv.CoreWebView2, OfflineEditorAssets.Dir);
             else if (wv != null) wv.CoreWebView2InitializationCompleted += (s, e) => {
                 if (wv.CoreWebView2 != null) Attach(c, wv.CoreWebView2, OfflineEditorAssets.Dir);
             };
             return c;
-        }
-
-        private static WebView2 FindWebView(Control root)
-        {
-            foreach (Control child in root.Controls) {
-                var wv = child as WebView2 ?? FindWebView(child);
-                if (wv != null) return wv;
-            }
-            return null;
         }
 
         private static Container Find(Control root, CoreWebView2 core = null)
@@ -533,7 +524,7 @@ namespace SyraBex.Shared.Offline {
         // 窗里的 WebView2 导航完成后撤掉遮罩。
         public static void HideOpenMaskWhenReady(Form form, Panel mask)
         {
-            var wv = FindWebView(form);
+            var wv = WebViewHostBase.WebViewOf(form);
             if (wv == null) {
                 HideOpenMask(form, mask);
                 return;
