@@ -107,6 +107,11 @@ namespace SyraBex
                 _doc = _r.Document;
             }
 
+            public void MoveTo(int pos)
+            {
+                _r = Range(pos, pos);
+            }
+
             public Word.Application Application => _app;
             public int Position => _r.Start;
 
@@ -130,7 +135,7 @@ namespace SyraBex
             {
                 try
                 {
-                    if (Uri.IsWellFormedUriString(url, UriKind.Absolute))
+                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
                         _r.InlineShapes.AddPicture(url, Type.Missing, Type.Missing, Type.Missing);
                     else
                         _r.InsertAfter("[" + alt + "](" + url + ")");
@@ -153,6 +158,7 @@ namespace SyraBex
             Word.Range Range(int start, int end);
             int AppendRaw(string text);
             void AppendImage(string url, string alt);
+            void MoveTo(int pos);
         }
 
         private sealed class CellWriter : IWriter
@@ -165,9 +171,14 @@ namespace SyraBex
             {
                 _app = app;
                 _r = host.Duplicate;
-                _r.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+                _r.Collapse(Word.WdCollapseDirection.wdCollapseStart);
                 _r.Text = "";
                 _doc = _r.Document;
+            }
+
+            public void MoveTo(int pos)
+            {
+                _r = Range(pos, pos);
             }
 
             public Word.Application Application => _app;
@@ -193,7 +204,7 @@ namespace SyraBex
             {
                 try
                 {
-                    if (Uri.IsWellFormedUriString(url, UriKind.Absolute))
+                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
                         _r.InlineShapes.AddPicture(url, Type.Missing, Type.Missing, Type.Missing);
                     else
                         _r.InsertAfter("[" + alt + "](" + url + ")");
@@ -467,6 +478,7 @@ namespace SyraBex
                         }
                     }
 
+                    _w.MoveTo(w_table.Range.End);
                     _w.AppendRaw("\r");
                 }
                 catch (Exception ex) { /* 忽略 */ }

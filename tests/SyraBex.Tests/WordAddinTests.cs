@@ -153,11 +153,12 @@ namespace SyraBex.Tests
             string url = NewFileFromRibbon("BtnMarkdown", "/markdown_editor/");
             var bridge = BridgeOf(url);
             string tag = "周报" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Assert.True(_w.Ui(() => bridge.InsertMarkdown("# " + tag + "\n\n本周 **已上线** 两项", tag + ".md")));
+            Assert.True(_w.Ui(() => bridge.InsertMarkdown("# " + tag + "\n\n本周 **已上线** 两项\n\n![图](file:///tmp/a.png)", tag + ".md")));
             CloseEditor(url);
 
             string text = _w.Ui(() => _w.Word.ActiveDocument.Content.Text);
             Assert.Contains(tag + "\r本周 已上线 两项\r", text);
+            Assert.Contains("(file:///tmp/a.png)", text);   // 本地图片不加载，留作链接文字
             int bold = text.IndexOf("已上线", text.IndexOf(tag));
             Assert.Equal(1, _w.Ui(() => _w.Word.ActiveDocument.Range(bold, bold + 3).Bold));
         }
