@@ -14,7 +14,6 @@ namespace Microsoft.Office.Interop.Word
 {
     public interface _Document
     {
-        void SaveAs(object FileName);
         void SaveCopyAs(object FileName);
     }
 
@@ -34,8 +33,8 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public Application Application { get; }
-        public string Name { get; private set; }
-        public string FullName { get; private set; }
+        public string Name { get; }
+        public string FullName { get; }
         public Window ActiveWindow { get; }
         public Tables Tables { get; }
         public CustomXMLParts CustomXMLParts { get; } = new CustomXMLParts();
@@ -55,27 +54,21 @@ namespace Microsoft.Office.Interop.Word
             if (!Application.RaiseDocumentBeforeClose(this)) Application.Documents.Remove(this);
         }
 
-        // 另存：写出文档包并改用新文件名
-        public void SaveAs(object FileName)
-        {
-            SaveCopyAs(FileName);
-            FullName = Path.GetFullPath((string)FileName);
-            Name = Path.GetFileName(FullName);
-        }
+        public void SaveCopyAs(object FileName) => WritePackage((string)FileName, 0, Chars.Length);
 
-        // 写出 docx 形式的包：word/document.xml（正文与图片）、customXml/item{n}.xml、word/embeddings 下的 OLE 源文件
-        public void SaveCopyAs(object FileName)
+        // 写出 [s, e) 的 docx 形式的包：word/document.xml（正文与图片）、customXml/item{n}.xml、word/embeddings 下的 OLE 源文件
+        internal void WritePackage(string fileName, int s, int e)
         {
-            using (var zip = new ZipArchive(File.Create((string)FileName), ZipArchiveMode.Create))
+            using (var zip = new ZipArchive(File.Create(fileName), ZipArchiveMode.Create))
             {
-                void Put(string name, Action<Stream> write) { using (var s = zip.CreateEntry(name).Open()) write(s); }
-                Put("word/document.xml", s => Xml(0, Chars.Length).Save(s));
+                void Put(string name, Action<Stream> write) { using (var f = zip.CreateEntry(name).Open()) write(f); }
+                Put("word/document.xml", f => Xml(s, e).Save(f));
                 int i = 0;
                 foreach (var part in CustomXMLParts)
-                    Put("customXml/item" + (++i) + ".xml", s => { var b = Encoding.UTF8.GetBytes(part.XML); s.Write(b, 0, b.Length); });
+                    Put("customXml/item" + (++i) + ".xml", f => { var b = Encoding.UTF8.GetBytes(part.XML); f.Write(b, 0, b.Length); });
                 i = 0;
-                foreach (var shape in InlineShapes.Where(x => x.OLEFormat != null && File.Exists(x.FileName)))
-                    Put("word/embeddings/oleObject" + (++i) + Path.GetExtension(shape.FileName), s => { using (var f = File.OpenRead(shape.FileName)) f.CopyTo(s); });
+                foreach (var shape in InlineShapes.Where(x => x.OLEFormat != null && File.Exists(x.FileName) && s <= x.Span.start && x.Span.end <= e))
+                    Put("word/embeddings/oleObject" + (++i) + Path.GetExtension(shape.FileName), f => { using (var src = File.OpenRead(shape.FileName)) src.CopyTo(f); });
             }
         }
 

@@ -10,6 +10,8 @@ namespace Microsoft.Office.Interop.Word
         wdStyleHeading4 = -5, wdStyleHeading5 = -6, wdStyleHeading6 = -7
     }
 
+    public enum WdSaveFormat { wdFormatDocumentDefault = 16 }
+
     public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }
 
     public enum WdBorderType { wdBorderLeft = -2, wdBorderBottom = -3 }

@@ -52,6 +52,9 @@ namespace Microsoft.Office.Interop.Word
 
         public void InsertAfter(string Text) => Document.Insert(end, Text ?? "", this);
 
+        // 把本区间写成文档包（docx 形式，同 Document.SaveCopyAs），不改变文档的文件名
+        public void ExportFragment(string FileName, WdSaveFormat Format) => Document.WritePackage(FileName, start, end);
+
         // 默认折叠到起点（同 Word）
         public void Collapse(object Direction = null)
         {

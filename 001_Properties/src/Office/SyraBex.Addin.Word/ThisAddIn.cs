@@ -987,7 +987,7 @@ namespace SyraBex
                 string ext = System.IO.Path.GetExtension(doc.Name);
                 if (string.IsNullOrEmpty(ext)) ext = ".docx";
                 string backupPath = BackupStore.NewBackupFile("docs", ext);
-                ((Microsoft.Office.Interop.Word._Document)doc).SaveAs(backupPath);
+                doc.Content.ExportFragment(backupPath, Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatDocumentDefault);
                 isTempCopy = true;
                 return backupPath;
             }
@@ -1506,10 +1506,10 @@ namespace SyraBex
             string selectedText = selRange.Text?.Trim() ?? "";
             int selLength = selectedText.Length;
 
-            // 选区小于 10 字符：显示提示
+            // 选区小于 10 字符：直接使用选中文本
             if (selLength < 10)
             {
-                return "请补充更多内容后再进行AI生成，以获得更好的生成效果。";
+                return selectedText;
             }
 
             // 根据选中内容的大小动态调整上下文范围
