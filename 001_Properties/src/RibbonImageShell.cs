@@ -860,7 +860,9 @@ namespace ImageShell
                 using (var stream = asm.GetManifestResourceStream(resourceName))
                 {
                     if (stream == null) return null;
-                    var original = new Bitmap(stream);
+                    Bitmap original;
+                    using (var loaded = new Bitmap(stream))
+                        original = new Bitmap(loaded);
                     lock (_iconPngCache)
                     {
                         _iconPngCache[key] = original;
