@@ -99,6 +99,7 @@ namespace SyraBex.AddinClient
             Text = text ?? "";
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                     | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.StandardClick, false);
             Cursor = Cursors.Hand;
             TabStop = false;
         }
