@@ -265,7 +265,8 @@ namespace SyraBex.AddinClient
                     await System.Threading.Tasks.Task.Delay(200).ConfigureAwait(true);
                     var ack = ((await core.ExecuteScriptAsync("window.__poRenameAck||''")
                         .ConfigureAwait(true)) ?? "").Trim().Trim('"');
-                    if (ack.Length == 0 || ack == "pending") continue;
+                    if (ack == "pending") { i--; continue; }
+                    if (ack.Length == 0) continue;
                     if (ack != "ok")
                     {
                         ClientHost.Log("页内重命名未成功: " + ack);
