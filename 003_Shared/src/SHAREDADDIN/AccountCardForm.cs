@@ -395,6 +395,7 @@ namespace SyraBex.Shared
                 }
                 g.ResetClip();
             }
+            if (avatar != null) avatar.Dispose();
 
             // ---- 昵称 ----
             int y = HeaderH + NameGap;
