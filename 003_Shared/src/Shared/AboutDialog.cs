@@ -87,7 +87,7 @@ namespace SyraBex.Shared
     _fuState.textContent = enabled ? '当前状态：已绕过' : '当前状态：未绕过';
     _fuState.className = 'state ' + (enabled ? 'on' : 'off');
   }
-  try { __renderFuState(about.getForceUpdateBypass()); }
+  try { Promise.resolve(about.getForceUpdateBypass()).then(__renderFuState, function(){ __renderFuState(false); }); }
   catch(e) { __renderFuState(false); }
   _fuChk.onchange = function(e){
     var en = !!e.target.checked;
@@ -333,7 +333,7 @@ body {
     _state.textContent = enabled ? '当前状态：已开启' : '当前状态：已关闭';
     _state.className = 'state ' + (enabled ? 'on' : 'off');
   }
-  try { __renderDevState(about.getDevToolsEnabled()); }
+  try { Promise.resolve(about.getDevToolsEnabled()).then(__renderDevState, function(){ __renderDevState(false); }); }
   catch(e) { __renderDevState(false); }
   _chk.onchange = function(e){
     var en = !!e.target.checked;
@@ -352,7 +352,7 @@ body {
     _niState.textContent = enabled ? '当前状态：已启用' : '当前状态：未启用';
     _niState.className = 'state ' + (enabled ? 'on' : 'off');
   }
-  try { __renderNiState(about.getNativeImportEnabled()); }
+  try { Promise.resolve(about.getNativeImportEnabled()).then(__renderNiState, function(){ __renderNiState(false); }); }
   catch(e) { __renderNiState(false); }
   _niChk.onchange = function(e){
     var en = !!e.target.checked;
@@ -368,7 +368,7 @@ body {
     _ngState.textContent = off ? '当前状态：拦截已关闭' : '当前状态：拦截已开启';
     _ngState.className = 'state ' + (off ? 'on' : 'off');
   }
-  try { __renderNavGuardState(about.getExternalNavGuardDisabled()); }
+  try { Promise.resolve(about.getExternalNavGuardDisabled()).then(__renderNavGuardState, function(){ __renderNavGuardState(false); }); }
   catch(e) { __renderNavGuardState(false); }
   _ngChk.onchange = function(e){
     var off = !!e.target.checked;
