@@ -302,6 +302,7 @@ namespace SyraBex.Tests
             const string ver = "99.1.0.0";
             string pending = Path.Combine(WebViewHostBase.DataDirectory, "pending_update.json");
             string updates = Path.Combine(WebViewHostBase.DataDirectory, "updates", ver);
+            string stale = Path.Combine(WebViewHostBase.DataDirectory, "updates", "stale");
             var setup = new byte[] { 0x4d, 0x5a, 0x90, 0x00, 0x03 };
             File.Delete(pending);
             Directory.CreateDirectory(Path.Combine(_site.DataDir, "downloads"));
@@ -315,9 +316,14 @@ namespace SyraBex.Tests
                 Thread.Sleep(1500);
                 Assert.False(File.Exists(pending));
 
+                // 上次留下的安装包不比当前版本新：不算待装，启动照常下载新版本
+                Directory.CreateDirectory(stale);
+                File.WriteAllBytes(Path.Combine(stale, "setup.exe"), setup);
+                File.WriteAllText(pending, AutoUpdate.Serialize(new AutoUpdate.PendingUpdateInfo
+                    { Version = typeof(WebViewHostBase).Assembly.GetName().Version.ToString(), SetupPath = Path.Combine(stale, "setup.exe") }));
                 WebViewHostBase.WriteAutoUpdateEnabled(true);
                 StartAddin();
-                for (int i = 0; i < 150 && !File.Exists(pending); i++) Thread.Sleep(100);
+                for (int i = 0; i < 150 && !File.ReadAllText(pending).Contains(ver); i++) Thread.Sleep(100);
                 Assert.Equal(setup, File.ReadAllBytes(Path.Combine(updates, "setup.exe")));
                 Assert.Contains(ver, File.ReadAllText(pending));
             }
@@ -326,6 +332,7 @@ namespace SyraBex.Tests
                 File.Delete(Path.Combine(_site.DataDir, "version.json"));
                 File.Delete(pending);
                 if (Directory.Exists(updates)) Directory.Delete(updates, true);
+                if (Directory.Exists(stale)) Directory.Delete(stale, true);
                 WebViewHostBase.WriteAutoUpdateEnabled(true);
             }
         }

@@ -32,8 +32,8 @@ namespace SyraBex.Shared
                 // 无感更新开关：false 时完全静默，不联网下载
                 if (!WebViewHostBase.ReadAutoUpdateEnabled()) return false;
                 // 本地已有 pending 且安装包存在则无需联网
-                var existing = ReadPending();
-                if (existing != null && File.Exists(existing.SetupPath))
+                var existing = GetPendingIfReady();
+                if (existing != null)
                 {
                     return true;
                 }
@@ -71,13 +71,19 @@ namespace SyraBex.Shared
             }
         }
 
-        /// <summary>存在 pending_update.json 且对应 setup.exe 存在则返回；否则返回 null（=无更新或已卸载/已更新）。</summary>
+        /// <summary>存在 pending_update.json、对应 setup.exe 存在且版本高于当前版本则返回；否则返回 null（=无更新或已卸载/已更新）。</summary>
         public static PendingUpdateInfo GetPendingIfReady()
         {
             var pending = ReadPending();
             if (pending == null) return null;
             if (string.IsNullOrEmpty(pending.SetupPath)) return null;
             if (!File.Exists(pending.SetupPath)) return null;
+            var current = WebViewHost.Current?.GetCurrentVersionString();
+            if (!string.IsNullOrEmpty(current) &&
+                AboutDialog.CompareVersion(
+                    AboutDialog.NormalizeVersion(pending.Version),
+                    AboutDialog.NormalizeVersion(current)) <= 0)
+                return null;
             return pending;
         }
 
