@@ -32,6 +32,7 @@ namespace SyraBex.Tests
             Assert.Equal(new[] { "Plan", "Goals", "Ship", "Risks" }, Titles(root));
             var goals = (Dictionary<string, object>)((System.Collections.ArrayList)root["children"])[0];
             Assert.Equal("root", goals["parent"]);
+            Assert.Equal(2, ((System.Collections.ArrayList)root["children"]).Count);
             Assert.Null(ImportParser.ParseTxt("  \n"));
         }
 
@@ -74,6 +75,7 @@ namespace SyraBex.Tests
             var design = (Dictionary<string, object>)((System.Collections.ArrayList)root["children"])[0];
             Assert.Equal("draft", design["note"]);
             Assert.Equal(2, ((System.Collections.ArrayList)design["icons"]).Count);
+            Assert.Equal(0, ((Dictionary<string, object>)((System.Collections.ArrayList)design["icons"])[0])["index"]);
         }
 
         [Fact]

@@ -64,8 +64,8 @@ namespace SyraBex.Shared
             var lines = text.Split('\n').Where(l => Regex.IsMatch(l, @"\S")).ToList();
             if (lines.Count == 0) return null;
 
-            // 检测缩进单位（第一行的前导空格 = 一级缩进）
-            string firstLine = lines[0];
+            // 检测缩进单位（首个带前导空白行的前导空格 = 一级缩进）
+            string firstLine = lines.FirstOrDefault(l => Regex.IsMatch(l, @"^\s")) ?? lines[0];
             var indentMatch = Regex.Match(firstLine, @"^\s*");
             string indentUnit = indentMatch.Value;
 
@@ -278,15 +278,15 @@ namespace SyraBex.Shared
         // ============================================================
         // MindManager .xmmap 解析 — 递归处理 Topic 元素
         // ============================================================
-        // MindManager 优先级映射（Prio1..Prio5 → 1..5）
+        // MindManager 优先级映射（Prio1..Prio5 → 0..4）
         private static readonly Dictionary<string, KeyValuePair<string, int>> MindManagerPrioMap =
             new Dictionary<string, KeyValuePair<string, int>>
         {
-            {"urn:mindjet:Prio1", new KeyValuePair<string,int>("priority", 1)},
-            {"urn:mindjet:Prio2", new KeyValuePair<string,int>("priority", 2)},
-            {"urn:mindjet:Prio3", new KeyValuePair<string,int>("priority", 3)},
-            {"urn:mindjet:Prio4", new KeyValuePair<string,int>("priority", 4)},
-            {"urn:mindjet:Prio5", new KeyValuePair<string,int>("priority", 5)},
+            {"urn:mindjet:Prio1", new KeyValuePair<string,int>("priority", 0)},
+            {"urn:mindjet:Prio2", new KeyValuePair<string,int>("priority", 1)},
+            {"urn:mindjet:Prio3", new KeyValuePair<string,int>("priority", 2)},
+            {"urn:mindjet:Prio4", new KeyValuePair<string,int>("priority", 3)},
+            {"urn:mindjet:Prio5", new KeyValuePair<string,int>("priority", 4)},
         };
 
         // MindManager 进度映射（0%..100% → completion 18..26）
