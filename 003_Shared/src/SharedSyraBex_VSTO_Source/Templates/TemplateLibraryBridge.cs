@@ -132,7 +132,7 @@ namespace SyraBex.Shared.TemplateLibrary
                 if (n.Length == 0) return FailMsg("请输入文件名");
                 if (n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || n.IndexOf('\\') >= 0 || n.IndexOf('/') >= 0)
                     return FailMsg("文件名不能包含 \\ / : * ? \" < > | 等字符");
-                if (n.IndexOf('.') < 0) n += Path.GetExtension(path); // 不带后缀补回原后缀，防误改后缀
+                if (!string.Equals(Path.GetExtension(n), Path.GetExtension(path), StringComparison.OrdinalIgnoreCase)) n += Path.GetExtension(path); // 后缀与原后缀不同时补回原后缀，防误改后缀
                 string target = Path.Combine(Path.GetDirectoryName(path) ?? "", n);
                 if (string.Equals(target, path, StringComparison.OrdinalIgnoreCase))
                     return _js.Serialize(new Dictionary<string, object> { { "ok", true }, { "msg", "" }, { "path", path }, { "name", Path.GetFileName(path) } });
