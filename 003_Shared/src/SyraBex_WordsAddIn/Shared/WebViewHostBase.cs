@@ -507,6 +507,18 @@ namespace SyraBex.Shared
     // 1) fetch
     var origFetch = window.fetch;
     if (origFetch) {
+        function refetch(req, url2) {
+            if (url2 === req.url) return origFetch.call(window, req);
+            if (!req.body) return origFetch.call(window, url2, req);
+            return req.arrayBuffer().then(function (b) {
+                return origFetch.call(window, url2, {
+                    method: req.method, headers: req.headers, body: b,
+                    credentials: req.credentials, cache: req.cache,
+                    redirect: req.redirect, referrerPolicy: req.referrerPolicy,
+                    keepalive: req.keepalive, signal: req.signal
+                });
+            });
+        }
         window.fetch = function (input, init) {
             try {
                 if (typeof input === 'string' || (window.URL && input instanceof URL)) {
@@ -525,16 +537,16 @@ namespace SyraBex.Shared
                     if (req.body && ct.indexOf('json') >= 0) {
                         return req.clone().text().then(function (t) {
                             var t2 = fixBody(t);
-                            if (t2 === t) return origFetch.call(window, url2, req);
+                            if (t2 === t) return refetch(req, url2);
                             return origFetch.call(window, url2, {
                                 method: req.method, headers: req.headers, body: t2,
                                 credentials: req.credentials, cache: req.cache,
                                 redirect: req.redirect, referrerPolicy: req.referrerPolicy,
                                 keepalive: req.keepalive, signal: req.signal
                             });
-                        }, function () { return origFetch.call(window, url2, req); });
+                        }, function () { return refetch(req, url2); });
                     }
-                    return origFetch.call(this, url2, req);
+                    return refetch(req, url2);
                 }
             } catch (e) { }
             return origFetch.apply(this, arguments);
