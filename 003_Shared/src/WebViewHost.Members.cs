@@ -222,7 +222,7 @@ namespace SyraBex.Shared
                 string url = avatar.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? avatar : Config.Url(avatar);
                 using (var req = new HttpRequestMessage(HttpMethod.Get, url))
                 {
-                    req.Headers.TryAddWithoutValidation("Cookie", cookie);
+                    if (IsSiteUrl(url)) req.Headers.TryAddWithoutValidation("Cookie", cookie);
                     using (var resp = await Net.HttpFactory.Shared.SendAsync(req))
                         if (resp.IsSuccessStatusCode) File.WriteAllBytes(AvatarImageFile, await resp.Content.ReadAsByteArrayAsync());
                 }
