@@ -229,8 +229,9 @@ namespace SyraBex.Shared
                 if (host != null) ok = host.SetFileAssociation(groupId, enabled);
             }
             catch { ok = false; }
-            _assocSeen[groupId] = ok;
-            PushAssocResult(groupId, ok);
+            bool state = ok ? enabled : !enabled;
+            _assocSeen[groupId] = state;
+            PushAssocResult(groupId, state);
 
             try { AnalyticsTracker.TrackFileAssocToggle(groupId, enabled, ok, enabled && !ok); } catch { }
         }
