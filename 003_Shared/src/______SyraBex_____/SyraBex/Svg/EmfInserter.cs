@@ -66,6 +66,11 @@ namespace SyraBex.Shared.Svg
                         svgDoc.Draw(gfx);
                     }
                 }
+                catch
+                {
+                    try { File.Delete(emfPath); } catch { }
+                    return null;
+                }
                 finally
                 {
                     dummyGfx.ReleaseHdc(hdc);
