@@ -448,10 +448,9 @@ namespace SyraBex
                         ? rows[0].Count
                         : (t.ColumnDefinitions?.Count ?? 1);
 
-                    var doc = _w.Application;
+                    var app = _w.Application;
                     var anchor = _w.Range(_w.Position, _w.Position);
-                    var w_tables = doc.ActiveDocument.Tables;
-                    var w_table = w_tables.Add(anchor, Math.Max(1, rows.Count), Math.Max(1, colCount));
+                    var wordTable = app.ActiveDocument.Tables.Add(anchor, Math.Max(1, rows.Count), Math.Max(1, colCount));
 
                     for (int rowIdx = 0; rowIdx < rows.Count; rowIdx++)
                     {
@@ -459,26 +458,25 @@ namespace SyraBex
                         int colIdx = 0;
                         foreach (TableCell cell in row.OfType<TableCell>())
                         {
-                            var w_cell = w_table.Cell(rowIdx + 1, colIdx + 1);
-                            string plain = CellToText(cell);
-                            FillCell(w_cell, plain);
+                            var wordCell = wordTable.Cell(rowIdx + 1, colIdx + 1);
+                            FillCell(wordCell, CellToText(cell));
 
                             if (rowIdx == 0)
                             {
-                                w_cell.Range.Bold = 1;
-                                w_cell.Range.Shading.BackgroundPatternColor = ColorFromRgb(232, 234, 240);
+                                wordCell.Range.Bold = 1;
+                                wordCell.Range.Shading.BackgroundPatternColor = ColorFromRgb(232, 234, 240);
                             }
 
                             if (t.ColumnDefinitions != null && colIdx < t.ColumnDefinitions.Count)
                             {
                                 if (t.ColumnDefinitions[colIdx].Alignment.HasValue)
-                                    w_cell.Range.ParagraphFormat.Alignment = MapAlign(t.ColumnDefinitions[colIdx].Alignment.Value);
+                                    wordCell.Range.ParagraphFormat.Alignment = MapAlign(t.ColumnDefinitions[colIdx].Alignment.Value);
                             }
                             colIdx++;
                         }
                     }
 
-                    _w.MoveTo(w_table.Range.End);
+                    _w.MoveTo(wordTable.Range.End);
                     _w.AppendRaw("\r");
                 }
                 catch (Exception ex) { /* 忽略 */ }

@@ -28,9 +28,9 @@ namespace ImageShell
         {
             try
             {
-                string debugLogDir2 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraBex");
-                System.IO.Directory.CreateDirectory(debugLogDir2);
-                System.IO.File.AppendAllText(System.IO.Path.Combine(debugLogDir2, "ribbon_debug.log"), DateTime.Now.ToString() + " | GetCustomUI 被调用, ribbonID=" + ribbonID + "\n");
+                string debugLogDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyraBex");
+                System.IO.Directory.CreateDirectory(debugLogDir);
+                System.IO.File.AppendAllText(System.IO.Path.Combine(debugLogDir, "ribbon_debug.log"), DateTime.Now.ToString() + " | GetCustomUI 被调用, ribbonID=" + ribbonID + "\n");
             }
             catch { }
 
@@ -388,10 +388,10 @@ namespace ImageShell
                     {
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                         g.Clear(WpsSafeBg);
-                        using (var path2 = new System.Drawing.Drawing2D.GraphicsPath())
+                        using (var clipPath = new System.Drawing.Drawing2D.GraphicsPath())
                         {
-                            path2.AddEllipse(0, 0, size, size);
-                            g.SetClip(path2);
+                            clipPath.AddEllipse(0, 0, size, size);
+                            g.SetClip(clipPath);
                             g.DrawImage(squared, 0, 0);
                         }
                         using (var borderPen = new System.Drawing.Pen(Color.FromArgb(221, 221, 221), 1.5f))
@@ -457,10 +457,10 @@ namespace ImageShell
 
         private static void DrawGradientBg(Graphics g, Color baseColor, int s)
         {
-            float bx = 6, by = s - 4, br = 2, bb = 2;
+            float radius = 6, size = s - 4, left = 2, top = 2;
             Color lighter = ControlPaint.Light(baseColor, 0.35f);
-            using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new PointF(br, bb), new PointF(br + by, bb + by), baseColor, lighter))
-            using (var path = RoundedRect((int)br, (int)bb, (int)by, (int)by, (int)bx))
+            using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new PointF(left, top), new PointF(left + size, top + size), baseColor, lighter))
+            using (var path = RoundedRect((int)left, (int)top, (int)size, (int)size, (int)radius))
             {
                 g.FillPath(brush, path);
             }

@@ -32,7 +32,7 @@ namespace SyraBex
             this.Application.DocumentBeforeClose += Application_DocumentBeforeClose;
             StartFloatHook();
             // WPS 不一定引发 WindowBeforeDoubleClick：改由鼠标钩子识别图形双击
-            if (IsRunningUnderWps() && _wpsMouseHook != null) _wpsMouseHook.LeftButtonDoubleClick += OnWpsMouseDoubleClick;
+            if (IsRunningUnderWps() && _mouseHook != null) _mouseHook.LeftButtonDoubleClick += OnWpsMouseDoubleClick;
             WebViewHostBase.LoginAction += OnLoginSuccessForAi;
             AnalyticsTracker.TrackStartup();
             CheckForceUpdateAsync();
@@ -44,7 +44,7 @@ namespace SyraBex
         void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
             WebViewHostBase.LoginAction -= OnLoginSuccessForAi;
-            try { _wpsMouseHook?.Stop(); } catch { }
+            try { _mouseHook?.Stop(); } catch { }
             try { _floatBar?.HideToolbar(); } catch { }
             AnalyticsTracker.TrackShutdown();
         }

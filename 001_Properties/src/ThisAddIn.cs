@@ -66,8 +66,8 @@ namespace SyraBex
 ";
         SyraBex.Shared.WebViewHostBase _host;
         ImageShell.TaskPaneUI.TaskPaneHost _taskPaneHost;
-        // WPS 专用原始鼠标钩子
-        ImageShell.WordMouseHook _wpsMouseHook;
+        // 原始鼠标钩子：划选浮动栏的按下/抬起；WPS 下另识别图形双击
+        ImageShell.WordMouseHook _mouseHook;
         // 最近一次双击的屏幕坐标，用于吞掉第一次后在原位补发双击让原image编辑器真正弹出
         Point _lastWpsDblClickPoint;
         // 抑制补发双击被我们的处理器再次接住
@@ -1079,7 +1079,7 @@ namespace SyraBex
                     return;
                 }
                 _replayWpsDblClickUntil = System.DateTime.Now.AddSeconds(2);
-                _wpsMouseHook.SwallowDoubleClickUntil = System.DateTime.Now.AddSeconds(2);
+                _mouseHook.SwallowDoubleClickUntil = System.DateTime.Now.AddSeconds(2);
                 WpsTrace("Replay: suppress windows set");
                 try { this.Application.Activate(); } catch { }
                 IntPtr hwnd = IntPtr.Zero;
@@ -1293,8 +1293,8 @@ namespace SyraBex
         {
             try
             {
-                System.Drawing.Rectangle win = Screen.FromPoint(Cursor.Position).WorkingArea;
-                return new System.Drawing.Rectangle(win.Left, win.Top + 140, win.Width, Math.Max(0, win.Height - 140));
+                System.Drawing.Rectangle workArea = Screen.FromPoint(Cursor.Position).WorkingArea;
+                return new System.Drawing.Rectangle(workArea.Left, workArea.Top + 140, workArea.Width, Math.Max(0, workArea.Height - 140));
             }
             catch { return Screen.PrimaryScreen.WorkingArea; }
         }
@@ -1304,18 +1304,18 @@ namespace SyraBex
         {
             try
             {
-                _wpsMouseHook = new ImageShell.WordMouseHook();
+                _mouseHook = new ImageShell.WordMouseHook();
                 _floatBar = new SyraBex.Shared.SelectionFloatBar();
                 _floatBar.CommandClicked += OnFloatCommand;
                 _floatBar.ReclaimFocus = ReclaimWordFocus;
-                _wpsMouseHook.LeftButtonDown += OnMouseLeftButtonDown;
-                _wpsMouseHook.LeftButtonUp += OnMouseLeftButtonUp;
-                _wpsMouseHook.ShouldSwallowClick = (x, y) =>
+                _mouseHook.LeftButtonDown += OnMouseLeftButtonDown;
+                _mouseHook.LeftButtonUp += OnMouseLeftButtonUp;
+                _mouseHook.ShouldSwallowClick = (x, y) =>
                 {
                     try { var fb = _floatBar; return fb != null && !fb.MenuOpen && fb.HitTest(x, y); }
                     catch { return false; }
                 };
-                _wpsMouseHook.Start();
+                _mouseHook.Start();
                 // 启动预热：提前建窗体句柄 + 首次测量，抹平首次显示的一闪与文字偏移抖动
                 try { SyraBex.Shared.WebViewHostBase.UiInvoke(() => { try { _floatBar?.WarmUp(Cursor.Position); } catch { } }); }
                 catch { }
@@ -1394,8 +1394,7 @@ namespace SyraBex
                     try { _floatBar?.HideToolbar(); } catch { }
                     return;
                 }
-                int fx = x, fy = y;
-                SyraBex.Shared.WebViewHostBase.UiInvoke(() => ShowFloatFromRelease(fx, fy));
+                SyraBex.Shared.WebViewHostBase.UiInvoke(() => ShowFloatFromRelease(x, y));
             }
             catch { }
         }
@@ -1789,12 +1788,12 @@ namespace SyraBex
                 if (!string.IsNullOrEmpty(pendingPrompt))
                     pendingPrompt = SyraBex.Shared.AiPromptContext.ComposeByUrl(url, pendingPrompt);
 
-                Microsoft.Office.Tools.CustomTaskPane highest = null;
+                Microsoft.Office.Tools.CustomTaskPane live = null;
                 var extras = new System.Collections.Generic.List<Microsoft.Office.Tools.CustomTaskPane>();
                 foreach (Microsoft.Office.Tools.CustomTaskPane pane in this.CustomTaskPanes)
                 {
                     if (!string.Equals(pane.Title, title, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (highest == null)
+                    if (live == null)
                     {
                         bool sameWindow;
                         if (activeWindow != null)
@@ -1806,25 +1805,25 @@ namespace SyraBex
                         if (sameWindow)
                         {
                             var h = pane.Control as ImageShell.TaskPaneUI.TaskPaneHost;
-                            if (h != null && !h.IsDisposed) highest = pane;
+                            if (h != null && !h.IsDisposed) live = pane;
                         }
                     }
                     extras.Add(pane);
                 }
                 foreach (var extra in extras)
                 {
-                    if (!ReferenceEquals(extra, highest))
+                    if (!ReferenceEquals(extra, live))
                     {
                         FloatTrace($"OpenSidebar remove stale same-title pane title={title} (window-mismatch/dead)");
                         try { this.CustomTaskPanes.Remove(extra); } catch { }
                     }
                 }
 
-                if (highest != null)
+                if (live != null)
                 {
-                    var host = (ImageShell.TaskPaneUI.TaskPaneHost)highest.Control;
+                    var host = (ImageShell.TaskPaneUI.TaskPaneHost)live.Control;
                     FloatTrace($"OpenSidebar reuse title={title} promptLen={(pendingPrompt ?? "").Length} autoSend={autoSend}");
-                    highest.Visible = true;
+                    live.Visible = true;
                     host.GetSelectionScreenPosition = GetSelectionScreenPos;
                     host.GetActiveWindowHandle = GetActiveWindowHandle;
                     host.GetActiveDocumentName = GetActiveDocumentName;
@@ -2116,6 +2115,6 @@ namespace SyraBex
         private Microsoft.Office.Tools.CustomTaskPaneCollection GetCustomTaskPanes() => this.CustomTaskPanes;
         private object GetActiveDocumentObject() { try { return this.Application.ActiveDocument; } catch { return null; } }
         private void Application_DocumentBeforeClose(Microsoft.Office.Interop.Word.Document doc, ref bool cancel) { try { _host?.CloseFormsOfDocument(doc); } catch { } }
-        private void OnWpsMouseDoubleClick(Point pt) { try { if (System.DateTime.Now < _replayWpsDblClickUntil) { WpsTrace($"OnDblClick REPLAY-SUPPRESSED pt={pt.X},{pt.Y}"); return; } WpsTrace($"OnDblClick pt={pt.X},{pt.Y}"); if (!IsPointOverWord(pt.X, pt.Y)) return; if (IsPointOverWebView2(pt.X, pt.Y)) { WpsTrace("OnDblClick WEBVIEW2-IGNORE"); return; } _lastWpsDblClickPoint = pt; Selection sel = this.Application?.Selection; var shape = FindImageShape(sel); if (shape != null) { _wpsMouseHook.SwallowDoubleClickUntil = System.DateTime.Now.AddSeconds(3); HandleImageDoubleClick(shape); } else WpsTrace("OnDblClick NO-MATCH " + DiagShapeInfo(sel)); } catch { } }
+        private void OnWpsMouseDoubleClick(Point pt) { try { if (System.DateTime.Now < _replayWpsDblClickUntil) { WpsTrace($"OnDblClick REPLAY-SUPPRESSED pt={pt.X},{pt.Y}"); return; } WpsTrace($"OnDblClick pt={pt.X},{pt.Y}"); if (!IsPointOverWord(pt.X, pt.Y)) return; if (IsPointOverWebView2(pt.X, pt.Y)) { WpsTrace("OnDblClick WEBVIEW2-IGNORE"); return; } _lastWpsDblClickPoint = pt; Selection sel = this.Application?.Selection; var shape = FindImageShape(sel); if (shape != null) { _mouseHook.SwallowDoubleClickUntil = System.DateTime.Now.AddSeconds(3); HandleImageDoubleClick(shape); } else WpsTrace("OnDblClick NO-MATCH " + DiagShapeInfo(sel)); } catch { } }
     }
 }

@@ -171,7 +171,7 @@ namespace ImageShell.TaskPaneUI
                 Margin = new Padding(4, 4, 4, 8)
             };
             loginBtn.Location = new Point(4, _navBar.Height - loginSize - 8);
-            var logoImg = LoadIcon("syrabex_logo", 38);
+            var logoImg = LoadIcon("syrabex_logo", loginSize);
             if (logoImg != null) loginBtn.Image = logoImg;
             loginBtn.AccessibleName = "账户中心";
             var loginTip = new ToolTip();
@@ -306,9 +306,9 @@ namespace ImageShell.TaskPaneUI
                         if (ExternalNav.IsExternalUrl(uri) && ne.IsUserInitiated)
                         {
                             ne.Cancel = true;  // 取消在 WebView 内部导航，确保不会覆盖当前内容
-                            var owner2 = _webview.FindForm();
-                            if (owner2 != null && !owner2.IsDisposed)
-                                owner2.BeginInvoke(new System.Action(() => ExternalNav.ConfirmExternalNav(uri, owner2)));
+                            var owner = _webview.FindForm();
+                            if (owner != null && !owner.IsDisposed)
+                                owner.BeginInvoke(new System.Action(() => ExternalNav.ConfirmExternalNav(uri, owner)));
                             else
                                 ExternalNav.ConfirmExternalNav(uri, null);
                             return;
@@ -568,10 +568,10 @@ namespace ImageShell.TaskPaneUI
             string resultFile = args.ResultFilePath;
             string mimeType = "";
             try { mimeType = (string)args.GetType().GetProperty("MimeType")?.GetValue(args) ?? ""; } catch { }
-            bool isPng  = resultFile.EndsWith(".png",  StringComparison.OrdinalIgnoreCase) || resultFile.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || resultFile.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase);
+            bool isRaster  = resultFile.EndsWith(".png",  StringComparison.OrdinalIgnoreCase) || resultFile.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || resultFile.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase);
             bool isSvg  = resultFile.EndsWith(".svg",  StringComparison.OrdinalIgnoreCase) || mimeType.Equals("image/svg+xml", StringComparison.OrdinalIgnoreCase);
             bool isMd   = resultFile.EndsWith(".md",   StringComparison.OrdinalIgnoreCase) || resultFile.EndsWith(".markdown", StringComparison.OrdinalIgnoreCase) || mimeType.Equals("text/markdown", StringComparison.OrdinalIgnoreCase) || mimeType.Equals("text/x-markdown", StringComparison.OrdinalIgnoreCase);
-            if (!isPng && !isSvg && !isMd) { args.Handled = true; return; }
+            if (!isRaster && !isSvg && !isMd) { args.Handled = true; return; }
 
             args.Handled = true;
             string tmpDir = System.IO.Path.Combine(
