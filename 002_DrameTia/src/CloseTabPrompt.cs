@@ -15,7 +15,7 @@ namespace SyraBex.AddinClient
     internal static class CloseTabPrompt
     {
         /// <summary>标题命中这些关键词时需提醒后关闭。</summary>
-        private static readonly string[] SuspiciousKeywords = { "未命名", "中心主题", "副本" };
+        private static readonly string[] PlaceholderKeywords = { "未命名", "中心主题", "副本" };
 
         /// <summary>适用改名编辑器的路径前缀（思维导图、流程图、大纲笔记、Markdown）。</summary>
         private static readonly string[] RenameableEditorPaths =
@@ -33,7 +33,7 @@ namespace SyraBex.AddinClient
         {
             var name = fileName ?? "";
             if (name.Length == 0) return null;
-            foreach (var keyword in SuspiciousKeywords)
+            foreach (var keyword in PlaceholderKeywords)
             {
                 if (name.IndexOf(keyword, StringComparison.Ordinal) >= 0) return keyword;
             }
@@ -98,7 +98,7 @@ namespace SyraBex.AddinClient
             if (shell == null || shell.IsDisposed) return;
             if (tab == null || !tab.Closable) return;
             // 离线编辑器关闭：交由离线编辑器宿主处理。
-            if (SyraBex.Shared.Offline.OfflineEditorHost.BeginContainerClose((Control)tab.Host, TabCore(tab), offlineResolved, saveLaunched)) return;
+            if (SyraBex.Shared.Offline.OfflineEditorHost.BeginContainerClose(tab.Host, TabCore(tab), offlineResolved, saveLaunched)) return;
 
             // 仅纯编辑器页面才有「修改并关闭」提醒，其余页面直接关闭
             if (!IsRenameableEditor(tab))

@@ -144,10 +144,9 @@ namespace SyraBex.AddinClient
                 string op = "";
                 try
                 {
-                    object parsed = Js.DeserializeObject(raw ?? "");
-                    Dictionary<string, object> enc = parsed as Dictionary<string, object>;
+                    var message = Js.DeserializeObject(raw ?? "") as Dictionary<string, object>;
                     object o;
-                    if (enc != null && enc.TryGetValue("op", out o))
+                    if (message != null && message.TryGetValue("op", out o))
                     {
                         op = Convert.ToString(o);
                     }

@@ -211,15 +211,14 @@ namespace SyraBex.AddinClient
             _titleBar.MouseUp += OnTitleBarMouseUp;
             _titleBar.DoubleClick += (s, e) => ToggleMaximize();
 
-            var winBtnWidth = winButtonWidth;
             var caps = titleHeight - 1;
             _avatarSize = DpiScale.Px(28, scale);
             // 按钮面板 Dock=Right，固定在标题栏右侧，不随标签数移动。
-            _winBtns = new Panel { Dock = DockStyle.Right, Width = winBtnWidth + winBtnWidth * 3, BackColor = BarBack };
-            _btnAvatar = new AvatarButton(_avatarSize) { Size = new Size(winBtnWidth, caps), Location = new Point(0, 0), BackColor = BarBack };
-            _btnMin = new WindowButton(WindowButton.GlyphKind.Minimize, barGlyphSize) { Size = new Size(winBtnWidth, caps), Location = new Point(winBtnWidth, 0), BackColor = BarBack };
-            _btnMax = new WindowButton(WindowButton.GlyphKind.Maximize, barGlyphSize) { Size = new Size(winBtnWidth, caps), Location = new Point(winBtnWidth + winBtnWidth, 0), BackColor = BarBack };
-            _btnClose = new WindowButton(WindowButton.GlyphKind.Close, barGlyphSize) { Size = new Size(winBtnWidth, caps), Location = new Point(winBtnWidth + winBtnWidth * 2, 0), BackColor = BarBack };
+            _winBtns = new Panel { Dock = DockStyle.Right, Width = winButtonWidth + winButtonWidth * 3, BackColor = BarBack };
+            _btnAvatar = new AvatarButton(_avatarSize) { Size = new Size(winButtonWidth, caps), Location = new Point(0, 0), BackColor = BarBack };
+            _btnMin = new WindowButton(WindowButton.GlyphKind.Minimize, barGlyphSize) { Size = new Size(winButtonWidth, caps), Location = new Point(winButtonWidth, 0), BackColor = BarBack };
+            _btnMax = new WindowButton(WindowButton.GlyphKind.Maximize, barGlyphSize) { Size = new Size(winButtonWidth, caps), Location = new Point(winButtonWidth + winButtonWidth, 0), BackColor = BarBack };
+            _btnClose = new WindowButton(WindowButton.GlyphKind.Close, barGlyphSize) { Size = new Size(winButtonWidth, caps), Location = new Point(winButtonWidth + winButtonWidth * 2, 0), BackColor = BarBack };
             _btnClose.Click += (s, e) => Close();
             _btnMax.Click += (s, e) => ToggleMaximize();
             _btnMin.Click += (s, e) => WindowState = FormWindowState.Minimized;
@@ -823,9 +822,9 @@ namespace SyraBex.AddinClient
                     return;
                 }
                 // 页签名优先取已登记的文件名，其次用传入标题。
-                string opomName = SyraBex.Shared.TemplateLibrary.TemplateLibraryBridge.FileNameOf(
+                string registeredName = SyraBex.Shared.TemplateLibrary.TemplateLibraryBridge.FileNameOf(
                     SyraBex.Shared.WebViewHostBase.FileIdOfEditorUrl(url));
-                string tabName = string.IsNullOrEmpty(opomName) ? title : opomName;
+                string tabName = string.IsNullOrEmpty(registeredName) ? title : registeredName;
                 var tab = CreateTab(key, string.IsNullOrEmpty(tabName) ? "SyraBex" : tabName, true, false, TabIconKeyOfUrl(url));
                 _tabs.Add(tab);
                 _strip.AddTab(tab);
@@ -855,8 +854,8 @@ namespace SyraBex.AddinClient
             // 脑图/流程图编辑器：装就地转本地编辑的桥与菜单脚本。
             if (WebViewHostBase.IsMindOrFlowEditorUrl(url) && OfflineEditorHost.IsOfflineEditingEnabled())
             {
-                WebViewHostBase.AttachLocalEditBridge(core, (chartId0, title0, kind0) =>
-                    OfflineEditorHost.BeginCloudToLocal(this, core, url, chartId0, title0, kind0,
+                WebViewHostBase.AttachLocalEditBridge(core, (chartId, title, kind) =>
+                    OfflineEditorHost.BeginCloudToLocal(this, core, url, chartId, title, kind,
                         () => CloseTab(tab), (f, asNew) => SwitchTabToOfflineEditor(tab, f, asNew)));
                 try { core.AddScriptToExecuteOnDocumentCreatedAsync(WebViewHostBase.LocalEditMenuScript); } catch { }
             }
@@ -925,10 +924,10 @@ namespace SyraBex.AddinClient
             }
 
             // 换一套全新 WebView2（不注入编辑器脚本）后在页签内加载离线编辑器。
-            Async();
+            LoadOfflineEditorAsync();
             return true;
 
-            async Task Async()
+            async Task LoadOfflineEditorAsync()
             {
                 try
                 {
@@ -952,10 +951,10 @@ namespace SyraBex.AddinClient
         {
             if (tab == null || tab.Host == null || tab.Host.IsDisposed || string.IsNullOrEmpty(url))
                 return false;
-            Async();
+            LoadCloudEditorAsync();
             return true;
 
-            async Task Async()
+            async Task LoadCloudEditorAsync()
             {
                 try
                 {

@@ -29,8 +29,7 @@ namespace SyraBex.AddinClient
             {
                 if (owner == null || !owner.IsHandleCreated)
                     return;
-                var toast = new ToastForm(scale, text);
-                toast.ShowToast(owner);
+                new ToastForm(scale, text).ShowToast(owner);
             }
             catch { }
         }

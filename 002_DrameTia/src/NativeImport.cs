@@ -106,10 +106,10 @@ namespace SyraBex.AddinClient
         // 读 WebView2 session cookies:无 cookie 开登录页,无 token 开文件页
         static async Task<(bool ok, string cookieHeader, string csrfToken)> TryReadAuthAsync(ClientHost host, CoreWebView2Environment env)
         {
-            using (var tmp = new WebView2())
+            using (var cookieView = new WebView2())
             {
-                await tmp.EnsureCoreWebView2Async(env);
-                var cookies = await tmp.CoreWebView2.CookieManager.GetCookiesAsync(Config.SiteBaseUrl + "/");
+                await cookieView.EnsureCoreWebView2Async(env);
+                var cookies = await cookieView.CoreWebView2.CookieManager.GetCookiesAsync(Config.SiteBaseUrl + "/");
                 if (cookies == null || cookies.Count == 0) { host.OpenDialogUrl(Config.LoginUrl); return (false, null, null); }
                 string token = cookies.FirstOrDefault(c => c.Name == "token")?.Value;
                 if (string.IsNullOrEmpty(token)) { host.OpenDialogUrl(Config.DiagramsUrl); return (false, null, null); }

@@ -74,14 +74,14 @@ namespace SyraBex.AddinClient
                 var entries = new List<MenuEntry>();
                 if (collab)
                 {
-                    entries.Add(new MenuEntry { Text = quickText, Click = () => Run(() => SetShortAsync(chartId, !inQuick)) });
+                    entries.Add(new MenuEntry { Text = quickText, Click = () => Run(() => SetQuickAccessAsync(chartId, !inQuick)) });
                     entries.Add(new MenuEntry { Text = "退出协作", Danger = true, Click = () => Run(() => QuitCollaAsync(chartId, title, tab)) });
                 }
                 else
                 {
                     entries.Add(new MenuEntry { Text = "移动到", Click = () => Run(() => PickFolderAsync(chartId, title, true)) });
                     entries.Add(new MenuEntry { Text = "复制到", Click = () => Run(() => PickFolderAsync(chartId, title, false)) });
-                    entries.Add(new MenuEntry { Text = quickText, Click = () => Run(() => SetShortAsync(chartId, !inQuick)) });
+                    entries.Add(new MenuEntry { Text = quickText, Click = () => Run(() => SetQuickAccessAsync(chartId, !inQuick)) });
                 }
                 entries.Add(new MenuEntry { Text = "刷新页面", Click = () => _shell.ReloadTab(tab) });
                 entries.Add(new MenuEntry { Text = "关闭", Click = () => _shell.RequestCloseTab(tab) });
@@ -132,8 +132,8 @@ namespace SyraBex.AddinClient
             try
             {
                 WebView2 wv = tab == null ? null : tab.WebView;
-                var core = wv != null && !((Control)wv).IsDisposed ? wv.CoreWebView2 : null;
-                bool ok = await OfflineEditorHost.InvokePageSaveAsync((Control)(tab == null ? null : tab.Host), core, saveAs).ConfigureAwait(true);
+                var core = wv != null && !wv.IsDisposed ? wv.CoreWebView2 : null;
+                bool ok = await OfflineEditorHost.InvokePageSaveAsync(tab == null ? null : tab.Host, core, saveAs).ConfigureAwait(true);
                 if (!ok)
                 {
                     ClientHost.Log("本地文档右键菜单：页面未接受" + (saveAs ? "另存为" : "保存"));
@@ -198,7 +198,7 @@ namespace SyraBex.AddinClient
             NativeDialogs.Toast(_shell, _scale, move ? "已移动" : "已复制");
         }
 
-        private async System.Threading.Tasks.Task SetShortAsync(string chartId, bool add)
+        private async System.Threading.Tasks.Task SetQuickAccessAsync(string chartId, bool add)
         {
             string err = await OpFailureAsync(add ? _bridge.AddShortAccess(chartId) : _bridge.RemoveShortAccess(chartId)).ConfigureAwait(true);
             if (err != null) { NativeDialogs.Error(_shell, err); return; }

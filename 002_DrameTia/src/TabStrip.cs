@@ -25,11 +25,11 @@ namespace SyraBex.AddinClient
         /// <summary>按 Key 判定作用范围：local: 为本地；editor: 且为原生编辑器地址为云端；其余为无。</summary>
         internal TabScope Scope()
         {
-            string url = Key ?? "";
-            if (url.StartsWith("local:", StringComparison.Ordinal))
+            string key = Key ?? "";
+            if (key.StartsWith("local:", StringComparison.Ordinal))
                 return TabScope.Local;
-            if (url.StartsWith("editor:", StringComparison.Ordinal)
-                && WebViewHostBase.IsNativeEditorUrl(url.Substring("editor:".Length)))
+            if (key.StartsWith("editor:", StringComparison.Ordinal)
+                && WebViewHostBase.IsNativeEditorUrl(key.Substring("editor:".Length)))
                 return TabScope.Cloud;
             return TabScope.None;
         }
@@ -134,13 +134,13 @@ namespace SyraBex.AddinClient
             {
             int itemH = TabHeight;
             int plusW = _newBtn != null ? _newBtn.Width : 0;
-            var anyItems = new List<TabItem>();
+            var allItems = new List<TabItem>();
             foreach (ClientTab t in _tabs)
-                if (t.Item != null) anyItems.Add(t.Item);
+                if (t.Item != null) allItems.Add(t.Item);
 
             int fixedSum = 0;
             var flexItems = new List<TabItem>();
-            foreach (TabItem it in anyItems)
+            foreach (TabItem it in allItems)
             {
                 if (it.Height != itemH) it.Height = itemH;
                 if (it.FixedWidth)
@@ -163,10 +163,10 @@ namespace SyraBex.AddinClient
 
             // 第一遍：固定宽标签放最左侧。
             int x = Padding.Left;
-            foreach (TabItem it in anyItems)
+            foreach (TabItem it in allItems)
                 if (it.FixedWidth) { it.Location = new Point(x, Padding.Top); x += it.Width + _gap; }
             // 第二遍：其余标签接着自左向右排列。
-            foreach (TabItem it in anyItems)
+            foreach (TabItem it in allItems)
                 if (!it.FixedWidth) { it.Location = new Point(x, Padding.Top); x += it.Width + _gap; }
             if (_newBtn != null)
             {

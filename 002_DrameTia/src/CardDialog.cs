@@ -106,8 +106,7 @@ namespace SyraBex.AddinClient
 
         internal static int MeasureWidth(string text, float scale)
         {
-            int w = TextRenderer.MeasureText(text ?? "", BtnFont).Width + DpiScale.Px(28, scale);
-            return w;
+            return TextRenderer.MeasureText(text ?? "", BtnFont).Width + DpiScale.Px(28, scale);
         }
 
         internal void Fire()
@@ -141,21 +140,21 @@ namespace SyraBex.AddinClient
             }
 
             Color fill;
-            Color borderOrFill;
+            Color textColor;
             bool hasBorder = false;
             switch (_style)
             {
                 case CardButtonStyle.Primary:
                     fill = _pressed ? PrimaryPress : (_hover ? PrimaryHover : PrimaryBack);
-                    borderOrFill = Color.White;
+                    textColor = Color.White;
                     break;
                 case CardButtonStyle.Danger:
                     fill = _pressed ? DangerPress : (_hover ? DangerHover : DangerBack);
-                    borderOrFill = Color.White;
+                    textColor = Color.White;
                     break;
                 default:
                     fill = _pressed ? GhostPress : (_hover ? GhostHover : GhostBack);
-                    borderOrFill = GhostText;
+                    textColor = GhostText;
                     hasBorder = true;
                     break;
             }
@@ -178,7 +177,7 @@ namespace SyraBex.AddinClient
                 }
             }
 
-            TextRenderer.DrawText(g, Text, BtnFont, r, borderOrFill,
+            TextRenderer.DrawText(g, Text, BtnFont, r, textColor,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
     }
