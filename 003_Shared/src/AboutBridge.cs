@@ -80,8 +80,8 @@ namespace SyraBex.Shared
                     WebViewHostBase.UiInvoke(() => { SetStatus("下载失败：无法获取下载地址", true); });
                     return;
                 }
-                var tmpDir = System.IO.Path.Combine(WebViewHostBase.DataDirectory, "updates", latest.Version);
-                var setupPath = System.IO.Path.Combine(tmpDir, "setup.exe");
+                var versionDir = System.IO.Path.Combine(WebViewHostBase.DataDirectory, "updates", latest.Version);
+                var setupPath = System.IO.Path.Combine(versionDir, "setup.exe");
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(setupPath));
                 Action<int> onProgress = pct =>
                 {

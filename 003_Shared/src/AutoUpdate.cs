@@ -49,8 +49,8 @@ namespace SyraBex.Shared
                 if (latest.ForceUpdate) return false;
                 if (string.IsNullOrEmpty(latest.DownloadUrl)) return false;
 
-                var tmpDir = Path.Combine(UpdatesDir, latest.Version);
-                var setupPath = Path.Combine(tmpDir, "setup.exe");
+                var versionDir = Path.Combine(UpdatesDir, latest.Version);
+                var setupPath = Path.Combine(versionDir, "setup.exe");
 
                 Directory.CreateDirectory(Path.GetDirectoryName(setupPath));
 

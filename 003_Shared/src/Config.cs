@@ -56,8 +56,7 @@ namespace SyraBex.Shared
 
         public static string Url(string relativePath)
         {
-            var trimmed = relativePath.TrimStart('/');
-            return SiteBaseUrl + "/" + trimmed;
+            return SiteBaseUrl + "/" + relativePath.TrimStart('/');
         }
 
         public static string LoginUrl => Get("LoginUrl", Url("login"));
@@ -193,8 +192,8 @@ namespace SyraBex.Shared
             {
                 // 配置 WebView.DisableContextMenu=false 或开发者开关打开时解锁。
                 var configOverride = Get("WebView.DisableContextMenu", "true") == "false";
-                var debugReg = GetDebugDevToolsEnabled();
-                return configOverride || debugReg;
+                var devToolsSwitchOn = GetDebugDevToolsEnabled();
+                return configOverride || devToolsSwitchOn;
             }
         }
 

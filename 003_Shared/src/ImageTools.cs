@@ -219,9 +219,9 @@ namespace SyraBex.Shared
                 var dup = list.FirstOrDefault(r => r != rec && SamePath(Str(r, "path"), to));
                 if (dup != null)
                 {
-                    bool recNewer = string.CompareOrdinal(Str(dup, "lastInsertAt"), Str(rec, "lastInsertAt")) > 0;
+                    bool dupNewer = string.CompareOrdinal(Str(dup, "lastInsertAt"), Str(rec, "lastInsertAt")) > 0;
                     list.Remove(dup);
-                    if (recNewer) { list.Remove(rec); rec = dup; rec["path"] = to; rec["name"] = Path.GetFileName(to); list.Add(rec); SaveUnlocked(list); return; }
+                    if (dupNewer) { list.Remove(rec); rec = dup; rec["path"] = to; rec["name"] = Path.GetFileName(to); list.Add(rec); SaveUnlocked(list); return; }
                 }
                 rec["path"] = to;
                 rec["name"] = Path.GetFileName(to);

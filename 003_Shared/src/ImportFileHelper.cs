@@ -93,12 +93,12 @@ namespace SyraBex.Shared
             return url;
         }
 
-        private static Dictionary<string, object> Body(string fileName, string kind, string payload, string category,
+        private static Dictionary<string, object> Body(string fileName, string payloadKey, string payload, string category,
             string folderId, string orgId, string teamId)
         {
             var body = new Dictionary<string, object>
             {
-                { "fileName", fileName }, { kind, payload }, { "folderId", string.IsNullOrEmpty(folderId) ? "root" : folderId },
+                { "fileName", fileName }, { payloadKey, payload }, { "folderId", string.IsNullOrEmpty(folderId) ? "root" : folderId },
                 { "orgId", orgId ?? "" }, { "teamId", teamId ?? "" }
             };
             if (!string.IsNullOrEmpty(category)) body["category"] = category;

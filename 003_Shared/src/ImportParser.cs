@@ -205,11 +205,11 @@ namespace SyraBex.Shared
         // ============================================================
         public static string ParseKityMinder(string json)
         {
-            var root0 = _ser.DeserializeObject(json) as Dictionary<string, object>;
-            if (root0 == null) return null;
+            var kmDocument = _ser.DeserializeObject(json) as Dictionary<string, object>;
+            if (kmDocument == null) return null;
 
             var result = NewDef();
-            if (root0.TryGetValue("root", out var rootObj))
+            if (kmDocument.TryGetValue("root", out var rootObj))
                 ProcessKityMinderNode(rootObj as Dictionary<string, object>, result, "");
             return Serialize(result);
         }

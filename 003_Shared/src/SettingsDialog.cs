@@ -210,7 +210,7 @@ input:checked + .slider .label-off { opacity:0; }
                 // 设置主页遮罩完全透明：主窗体不遮暗
                 Mask = true, MaskOpacity = 0.0,
                 Html = BuildMenuHtml(hasAssoc, hasRibbon),
-                HostObject = ("settings", (object)bridge),
+                HostObject = ("settings", bridge),
                 OnWebViewReady = (control) => { bridge.Attach(control.CoreWebView2); },
                 OnFormCreated = (form) => { bridge.SetForm(form); }
             });
@@ -258,7 +258,7 @@ input:checked + .slider .label-off { opacity:0; }
                 LogicalSize = new System.Drawing.Size(DialogWidth, logicalHeight),
                 Mask = true, MaskOpacity = 0.0, // 二级页遮罩同样完全透明（同设置主页）
                 Html = BuildSectionHtml(body),
-                HostObject = ("settings", (object)bridge),
+                HostObject = ("settings", bridge),
                 OnWebViewReady = (control) => { bridge.Attach(control.CoreWebView2); },
                 OnFormCreated = (form) => { bridge.SetForm(form); },
                 // 二级页关闭时把设置主页抬回前台
@@ -298,7 +298,7 @@ input:checked + .slider .label-off { opacity:0; }
         private static string BuildRibbonBody()
         {
             var key = AnalyticsTracker.Platform ?? "";
-            var name = EndDisplayName(key);
+            var name = PlatformDisplayName(key);
             var checkedAttr = WebViewHostBase.ReadHomeGroupEnabled(key) ? "checked" : "";
             return @"
   <div class=""setting-item"">
@@ -323,7 +323,7 @@ input:checked + .slider .label-off { opacity:0; }
         }
 
         /// <summary>当前端的显示名（用于功能区开关文案）。</summary>
-        private static string EndDisplayName(string platform)
+        private static string PlatformDisplayName(string platform)
         {
             switch (platform)
             {

@@ -118,7 +118,6 @@ namespace SyraBex.Shared
         public static Task<string> SearchFileByNameAsync(IWebViewHost host, string searchName, string type, int page)
             => Get(host, "/api/personal/chart/search", "name", searchName, "type", type, "page", page.ToString());
         public static Task<string> GetChartInfoAsync(IWebViewHost host, string chartId) => Get(host, "/api/personal/chart/info", "chartId", chartId);
-        public static Task<string> GetChartDefIdsAsync(IWebViewHost host, string chartId) => GetChartInfoAsync(host, chartId);
         public static Task<string> RenameChartAsync(IWebViewHost host, string chartId, string title) => Post(host, "/api/personal/chart/rename", "chartId", chartId, "title", title);
         public static Task<string> TrashChartAsync(IWebViewHost host, string chartId) => TrashChartBatchAsync(host, chartId);
         public static Task<string> TrashChartBatchAsync(IWebViewHost host, string fileIds) => Post(host, "/api/personal/chart/trash", "chartIds", fileIds);

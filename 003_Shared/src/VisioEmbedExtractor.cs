@@ -274,7 +274,7 @@ namespace SyraBex.Shared
                                                      FileShare.ReadWrite | FileShare.Delete))
                 using (ZipArchive zip = new ZipArchive(fs, ZipArchiveMode.Read, false))
                 {
-                    XNamespace xmlNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+                    XNamespace sNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
                     XNamespace rNs   = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
                     // 1. 遍历 worksheets，找包含 Visio OLE 对象的 sheet
@@ -290,7 +290,7 @@ namespace SyraBex.Shared
                             {
                                 XDocument doc = XDocument.Parse(reader.ReadToEnd());
                                 // <oleObject progId="Visio.Drawing.11" r:id="rId1"/>
-                                var ole = doc.Descendants(xmlNs + "oleObject")
+                                var ole = doc.Descendants(sNs + "oleObject")
                                              .FirstOrDefault(e => (e.Attribute("progId")?.Value ?? "")
                                                  .StartsWith("Visio.Drawing", StringComparison.OrdinalIgnoreCase));
                                 if (ole != null)

@@ -889,7 +889,7 @@ namespace SyraBex.Shared
                                 if (opt.OnNewWindowRequested != null)
                                 {
                                     // 用父 Form 派发到 UI 线程
-                                    var parentForm = ((Control)webview).Parent as Form;
+                                    var parentForm = webview.Parent as Form;
                                     var cb = opt.OnNewWindowRequested;
                                     if (parentForm != null && !parentForm.IsDisposed)
                                         parentForm.BeginInvoke((Action)(() => cb(uri)));
@@ -899,7 +899,7 @@ namespace SyraBex.Shared
                                 else if (opt.OpenNewWindowInBrowser)
                                 {
                                     if (opt.GuardExternalNav && ExternalNav.IsExternalUrl(uri))
-                                        ExternalNav.ConfirmExternalNav(uri, ((Control)webview).FindForm());
+                                        ExternalNav.ConfirmExternalNav(uri, webview.FindForm());
                                     else
                                         TryOpen(uri);
                                 }
@@ -1009,7 +1009,7 @@ namespace SyraBex.Shared
                             if (opt.GuardExternalNav && !ef.IsRedirected && ef.IsUserInitiated && ExternalNav.IsExternalUrl(ef.Uri ?? ""))
                             {
                                 ef.Cancel = true;
-                                ExternalNav.ConfirmExternalNav(ef.Uri, ((Control)webview).FindForm());
+                                ExternalNav.ConfirmExternalNav(ef.Uri, webview.FindForm());
                             }
                         }
                         catch { }

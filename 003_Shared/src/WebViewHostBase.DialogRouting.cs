@@ -647,12 +647,12 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
         }
 
         // 编辑器盖住其关联的工作台，工具类弹窗盖住当前工作台。
-        System.Windows.Forms.Form _hideUnderWorkbench = null;
+        System.Windows.Forms.Form workbenchToHide = null;
         if (category == WebViewDialog.MutexCategory.WorkbenchEditor)
-            _hideUnderWorkbench = linkedCloseForm;
+            workbenchToHide = linkedCloseForm;
         else if (category == WebViewDialog.MutexCategory.Tool)
-            _hideUnderWorkbench = WorkbenchFormOrNull();
-        HideWorkbenchUnder(form, _hideUnderWorkbench);
+            workbenchToHide = WorkbenchFormOrNull();
+        HideWorkbenchUnder(form, workbenchToHide);
 
         if (reuseForm == null)
         {
@@ -668,11 +668,11 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
         {
             try
             {
-                var __dlgBackdrop = new ModalMaskForm(System.Windows.Forms.Screen.FromControl(form), 0.42);
-                __dlgBackdrop.Show();
+                var backdrop = new ModalMaskForm(System.Windows.Forms.Screen.FromControl(form), 0.42);
+                backdrop.Show();
                 form.BringToFront();
-                __dlgBackdrop.Click += (sender, e) => { try { form.Close(); } catch { } };
-                form.FormClosed += (sender, e) => { try { if (!__dlgBackdrop.IsDisposed) __dlgBackdrop.Close(); } catch { } };
+                backdrop.Click += (sender, e) => { try { form.Close(); } catch { } };
+                form.FormClosed += (sender, e) => { try { if (!backdrop.IsDisposed) backdrop.Close(); } catch { } };
             }
             catch { /* 暗幕创建失败不影响弹窗显示 */ }
         }

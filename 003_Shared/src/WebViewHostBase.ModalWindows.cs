@@ -80,7 +80,6 @@ namespace SyraBex.Shared
             form.Controls.Add(content);
             form.Controls.Add(sidebar);
 
-            string self = url;
             form.Load += async (s, e) =>
             {
                 try
@@ -89,7 +88,7 @@ namespace SyraBex.Shared
                     await webview.EnsureCoreWebView2Async(env);
                     var core = webview.CoreWebView2;
                     if (core == null) { form.Close(); return; }
-                    NavigateWithBridge(core, self, null);
+                    NavigateWithBridge(core, url, null);
                 }
                 catch (Exception) { try { form.Close(); } catch { } }
             };
@@ -192,20 +191,20 @@ namespace SyraBex.Shared
 					OnNavigationCompleted = async (WebView2 wv, bool ok) =>
 					{
 						try {
-                            string sHost = wv?.CoreWebView2?.Source?.ToString() ?? "";
-                            if (sHost.Length > 0 && !sHost.StartsWith(Config.Url("dlgapi"), StringComparison.OrdinalIgnoreCase)) {
-                                if (ExternalNav.IsExternalUrl(sHost))
+                            string currentUrl = wv?.CoreWebView2?.Source?.ToString() ?? "";
+                            if (currentUrl.Length > 0 && !currentUrl.StartsWith(Config.Url("dlgapi"), StringComparison.OrdinalIgnoreCase)) {
+                                if (ExternalNav.IsExternalUrl(currentUrl))
                                 {
-                                    ExternalNav.ConfirmExternalNav(sHost, wv.FindForm());
+                                    ExternalNav.ConfirmExternalNav(currentUrl, wv.FindForm());
                                 }
-                                else if (IsHttpOrHttpsUrl(sHost))
+                                else if (IsHttpOrHttpsUrl(currentUrl))
                                 {
-                                    try { Process.Start(new ProcessStartInfo(sHost) { UseShellExecute = true }); } catch { }
+                                    try { Process.Start(new ProcessStartInfo(currentUrl) { UseShellExecute = true }); } catch { }
                                 }
                                 try { wv.CoreWebView2.Navigate(url); } catch { }
                                 return;
                             }
-                            if (!IsSiteUrl(sHost) || sHost.IndexOf("/login", StringComparison.OrdinalIgnoreCase) >= 0) return;
+                            if (!IsSiteUrl(currentUrl) || currentUrl.IndexOf("/login", StringComparison.OrdinalIgnoreCase) >= 0) return;
                             await CheckLoginStateAsync(wv.CoreWebView2);
 						}
 						catch { }
@@ -575,8 +574,7 @@ html, body { margin: 0; height: 100%; font-family: -apple-system, ""PingFang SC"
                 // 没拿到自定义 avatar → 用 SyraBex 的默认 logo，这样"也至少有个头像"，观感一致。
                 if (source == null)
                 {
-                    var shortName = "SyraBex.Shared.Icons.syrabex_logo.png";
-                    ms = typeof(PopupLogoIcon).Assembly.GetManifestResourceStream(shortName);
+                    ms = typeof(PopupLogoIcon).Assembly.GetManifestResourceStream("SyraBex.Shared.Icons.syrabex_logo.png");
                     if (ms != null) source = System.Drawing.Image.FromStream(ms);
                 }
 

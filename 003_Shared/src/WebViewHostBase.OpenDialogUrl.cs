@@ -38,7 +38,7 @@ namespace SyraBex.Shared
                 FormBorderStyle = FormBorderStyle.Sizable,
             };
             var webview = new Microsoft.Web.WebView2.WinForms.WebView2();
-            webview.Height = (int)(ResizableBorderForm.VISIBLE_HEIGHT);
+            webview.Height = ResizableBorderForm.VISIBLE_HEIGHT;
             webview.Dock = DockStyle.Fill;
             form.Controls.Add(webview);
             form.Show();
@@ -62,7 +62,7 @@ namespace SyraBex.Shared
                     {
                         Action<string, string, string> onCloudEdit = delegate(string chartId, string chartTitle, string kind)
                         {
-                            OfflineEditorHost.BeginCloudToLocal(form, webview.CoreWebView2, url, chartId, chartTitle, kind, null, CreateSaveSizeByPersistor());
+                            OfflineEditorHost.BeginCloudToLocal(form, webview.CoreWebView2, url, chartId, chartTitle, kind, null, CreateSwitchActiveDialogToOffline());
                         };
                         dialogBridge.LocalEditHandler = onCloudEdit;
                         AttachLocalEditBridge(webview.CoreWebView2, onCloudEdit);

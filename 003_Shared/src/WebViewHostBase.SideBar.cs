@@ -17,11 +17,10 @@ namespace SyraBex.Shared
             EnsureClientSize(form, w + sideW, h);
             form.Location = new Point(wa.X + (wa.Width - form.Width) / 2, wa.Y + (wa.Height - form.Height) / 2);
 
-            var wv = webview;
             try
             {
                 var env = await GetSharedWebView2EnvAsync();
-                await wv.EnsureCoreWebView2Async(env);
+                await webview.EnsureCoreWebView2Async(env);
             }
             catch (Exception)
             {
@@ -30,26 +29,26 @@ namespace SyraBex.Shared
                 return;
             }
 
-            if (wv.CoreWebView2 != null)
+            if (webview.CoreWebView2 != null)
             {
-                ApplyDevToolsConfig(wv.CoreWebView2, true);
-                ConfigureAddinWebView(wv);
-                wv.CoreWebView2.AddHostObjectToScript("bridge", this.Bridge);
+                ApplyDevToolsConfig(webview.CoreWebView2, true);
+                ConfigureAddinWebView(webview);
+                webview.CoreWebView2.AddHostObjectToScript("bridge", this.Bridge);
                 // 2026-04-21：启动即确保 window.open 被 patch，先插脚本后导航，不依赖 NavigationCompleted。
-                try { await wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(WindowOpenPatchScript); } catch { }
+                try { await webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(WindowOpenPatchScript); } catch { }
                 // 2026-04-26：客户端埋点脚本（在 window.open patch 之后挂）。
-                try { await wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(TrackerInjectScript); } catch { }
+                try { await webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(TrackerInjectScript); } catch { }
                 // 2026-04-27：思维导图 SVG label 样式脚本。
-                try { await wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(MermaidCssInjectScript); } catch { }
+                try { await webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(MermaidCssInjectScript); } catch { }
                 // 2026-04-28：请求源客户端补丁脚本。
-                try { await wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ReqSourceClientPatchScript); } catch { }
-                wv.CoreWebView2.NewWindowRequested += (_, e) => this.OnDialogNewWindowRequested(form, wv, e);
-                wv.CoreWebView2.DownloadStarting += (s2, e2) => this.OnDialogDownloadStarting(form, wv, e2);
-                wv.CoreWebView2.NavigationCompleted += (s2, e2) =>
+                try { await webview.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ReqSourceClientPatchScript); } catch { }
+                webview.CoreWebView2.NewWindowRequested += (_, e) => this.OnDialogNewWindowRequested(form, webview, e);
+                webview.CoreWebView2.DownloadStarting += (s2, e2) => this.OnDialogDownloadStarting(form, webview, e2);
+                webview.CoreWebView2.NavigationCompleted += (s2, e2) =>
                 {
                     // 导航成功、仍在站点域名内且已离开登录页时，刷新登录状态。
                     if (!e2.IsSuccess) return;
-                    var cw = wv?.CoreWebView2; if (cw == null) return;
+                    var cw = webview?.CoreWebView2; if (cw == null) return;
                     try
                     {
                         var src = cw.Source?.ToString() ?? "";
@@ -59,7 +58,7 @@ namespace SyraBex.Shared
                     }
                     catch { }
                 };
-                wv.CoreWebView2.Navigate(url);
+                webview.CoreWebView2.Navigate(url);
             }
         }
 

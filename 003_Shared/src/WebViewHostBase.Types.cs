@@ -63,7 +63,7 @@ namespace SyraBex.Shared
             private const int HTLEFT = 10, HTRIGHT = 11, HTTOP = 12, HTTOPLEFT = 13,
                               HTTOPRIGHT = 14, HTBOTTOM = 15, HTBOTTOMLEFT = 16, HTBOTTOMRIGHT = 17;
             private const int HTCAPTION = 2;
-            private const int M = 10;
+            private const int ResizeBorderWidth = 10;
             private const int _cornerRadius = 12;
             private const int WM_GETMINMAXINFO = 0x0024;
 
@@ -155,7 +155,7 @@ namespace SyraBex.Shared
                     int pos = unchecked((int)m.LParam.ToInt64());
                     var pt = PointToClient(new Point((short)(pos & 0xFFFF), (short)(pos >> 16 & 0xFFFF)));
                     var r = ClientRectangle;
-                    bool l = pt.X <= M, rr = pt.X >= r.Width - M, t = pt.Y <= M, b = pt.Y >= r.Height - M;
+                    bool l = pt.X <= ResizeBorderWidth, rr = pt.X >= r.Width - ResizeBorderWidth, t = pt.Y <= ResizeBorderWidth, b = pt.Y >= r.Height - ResizeBorderWidth;
                     int hit = 0;
                     if (l && t) hit = HTTOPLEFT;
                     else if (rr && t) hit = HTTOPRIGHT;
@@ -176,10 +176,10 @@ namespace SyraBex.Shared
                     {
                         var screen = Screen.FromHandle(Handle);
                         var work = screen.WorkingArea;
-                        var ds = screen.Bounds;
+                        var bounds = screen.Bounds;
                         var mmi = (MinMaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MinMaxInfo));
                         mmi.ptMaxSize = new NativePt { X = work.Width, Y = work.Height };
-                        mmi.ptMaxPosition = new NativePt { X = work.X - ds.X, Y = work.Y - ds.Y };
+                        mmi.ptMaxPosition = new NativePt { X = work.X - bounds.X, Y = work.Y - bounds.Y };
                         mmi.ptMaxTrackSize = new NativePt { X = work.Width, Y = work.Height };
                         Marshal.StructureToPtr(mmi, m.LParam, true);
                         m.Result = IntPtr.Zero;

@@ -54,7 +54,7 @@ namespace SyraBex.Shared
             return bmp;
         }
 
-        // ---- 登录用户名（与增益子程序同用一份共享本地缓存） ----
+        // ---- 登录用户名（与插件同用一份共享本地缓存） ----
         public string LoginUserName
         {
             get { return _loginUserName; }
@@ -510,8 +510,7 @@ namespace SyraBex.Shared
                     }
                     if (!list.Contains(form)) list.Add(form);
                 }
-                var k = key;
-                form.FormClosed += (s, e) => DetachFromDocument(k, form);
+                form.FormClosed += (s, e) => DetachFromDocument(key, form);
             }
             catch { }
         }
@@ -736,7 +735,7 @@ namespace SyraBex.Shared
         }
 
         // 对主程序域名自动允许摄像头/麦克风等媒体权限，避免
-        // 增益子程序 WebView2 弹原生权限提示（体验类优化）
+        // 插件 WebView2 弹原生权限提示（体验类优化）
         private static void OnTrustedPermissionRequested(object sender, CoreWebView2PermissionRequestedEventArgs e)
         {
             try
@@ -751,7 +750,7 @@ namespace SyraBex.Shared
                               || h.Equals("syrabex-offline.local", StringComparison.OrdinalIgnoreCase);
                 }
                 // 主程序域名允许摄像头/麦克风等；其余域名一律默认拒绝，
-                // 防止第三方页面在增益子程序 WebView 中静默获取设备权限
+                // 防止第三方页面在插件 WebView 中静默获取设备权限
                 e.State = trusted
                     ? CoreWebView2PermissionState.Allow
                     : CoreWebView2PermissionState.Deny;
@@ -798,8 +797,8 @@ namespace SyraBex.Shared
         {
             if (webview?.CoreWebView2 == null) return;
             AttachDevToolsHotkey(webview);
-            // 为增益子程序 WebView2 追加 UserAgent 标识，
-            // 使主程序页面能识别当前来自增益子程序而非普通浏览器。
+            // 为插件 WebView2 追加 UserAgent 标识，
+            // 使主程序页面能识别当前来自插件而非普通浏览器。
             try
             {
                 string flag = _info.AddinUAFlag ?? "";

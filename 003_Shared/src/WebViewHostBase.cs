@@ -277,15 +277,15 @@ namespace SyraBex.Shared
                 using (var tmp = new Microsoft.Web.WebView2.WinForms.WebView2())
                 {
                     await tmp.EnsureCoreWebView2Async(env);
-                    var desCookies = await tmp.CoreWebView2.CookieManager.GetCookiesAsync(Config.SiteBaseUrl + "/");
-                    if (desCookies == null || desCookies.Count == 0)
+                    var cookies = await tmp.CoreWebView2.CookieManager.GetCookiesAsync(Config.SiteBaseUrl + "/");
+                    if (cookies == null || cookies.Count == 0)
                     {
                         loadingForm.Close();
                         loadingForm.Dispose();
                         OpenDialogUrl(Config.LoginUrl);
                         return;
                     }
-                    tokenValue = desCookies.FirstOrDefault(c => c.Name == "token")?.Value;
+                    tokenValue = cookies.FirstOrDefault(c => c.Name == "token")?.Value;
                     if (string.IsNullOrEmpty(tokenValue))
                     {
                         loadingForm.Close();
@@ -293,7 +293,7 @@ namespace SyraBex.Shared
                         OpenDialogUrl(Config.DiagramsUrl);
                         return;
                     }
-                    cookieHeader = string.Join("; ", desCookies.Select(c => c.Name + "=" + c.Value));
+                    cookieHeader = string.Join("; ", cookies.Select(c => c.Name + "=" + c.Value));
                 }
 
                 // 空间选择
@@ -312,8 +312,8 @@ namespace SyraBex.Shared
                 if (ImportFileHelper.VisioExts.Contains(ext))
                 {
                     // Visio 文件：先解析再导入。
-                    var importer = await VisioSdkRunner.ParseVsdxAsync(filePath, env, cookieHeader, tokenValue, cts.Token);
-                    result = await ImportFileHelper.ImportDefAsync(importer, System.IO.Path.GetFileNameWithoutExtension(filePath),
+                    var definition = await VisioSdkRunner.ParseVsdxAsync(filePath, env, cookieHeader, tokenValue, cts.Token);
+                    result = await ImportFileHelper.ImportDefAsync(definition, System.IO.Path.GetFileNameWithoutExtension(filePath),
                         cookieHeader, tokenValue, folder, orgId, teamId, cts.Token);
                 }
                 else

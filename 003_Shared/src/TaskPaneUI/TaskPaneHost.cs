@@ -429,8 +429,7 @@ namespace SyraBex.Shared.TaskPaneUI
                             // 其余走对话框由宿主面板处理
                             if (WebViewHostBase.IsSidebarPopupUrl(uri))
                             {
-                                var host = WebViewHost.Current;
-                                host.OpenModalUrl(uri);
+                                WebViewHost.Current.OpenModalUrl(uri);
                             }
                             else
                             {
@@ -679,7 +678,7 @@ namespace SyraBex.Shared.TaskPaneUI
                                         return InsertIntoHost();
                                     },
                                     () => WebViewHost.Current?.ActivateHostWindow(),
-                                    isSvg ? "插入时会转换为 EMF 矢量格式，可能出现失真，效果不作保证" : null);
+                                    isSvg ? DownloadResultDialog.SvgInsertHint : null);
                             }
                             else
                             {

@@ -119,18 +119,18 @@ namespace SyraBex.Shared.TemplateLibrary
         }
 
         // 返回 JSON 字符串（JS 侧 JSON.parse）
-        public async Task<string> SearchFile(string searchName, string searchType, int pages)
+        public async Task<string> SearchFile(string searchName, string searchType, int page)
         {
-            Log("SearchFile kw=" + searchName + " type=" + searchType + " pages=" + pages);
+            Log("SearchFile kw=" + searchName + " type=" + searchType + " pages=" + page);
             try
             {
                 string apiType = searchType == "colla" ? "colla" : "";
                 string userId = await TemplateApi.CurrentUserIdAsync(_host).ConfigureAwait(false);
                 string onlyMineId = searchType == "mine" ? userId : "";
                 string markCollabId = searchType == "" ? userId : null;
-                string raw = await TemplateApi.SearchFileByNameAsync(_host, searchName, apiType, pages).ConfigureAwait(false);
-                string json = BuildFilesPageJson(raw, pages, 30, searchType == "colla", onlyMineId, markCollabId, false);
-                Log("SearchFile 成功 pages=" + pages + " onlyMineId=" + onlyMineId);
+                string raw = await TemplateApi.SearchFileByNameAsync(_host, searchName, apiType, page).ConfigureAwait(false);
+                string json = BuildFilesPageJson(raw, page, 30, searchType == "colla", onlyMineId, markCollabId, false);
+                Log("SearchFile 成功 pages=" + page + " onlyMineId=" + onlyMineId);
                 return json;
             }
             catch (Exception ex)

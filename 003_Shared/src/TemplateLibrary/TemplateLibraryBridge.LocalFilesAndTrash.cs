@@ -176,15 +176,15 @@ namespace SyraBex.Shared.TemplateLibrary
                 if (!IsLocalFilePath(path)) return FailMsg("文件不存在或已被移动");
                 var auth = await TemplateApi.GetAuthAsync(_host).ConfigureAwait(true);
                 string parentId = "root";
-                string spaceId = "";
-                string spaceType = "";
-                string spaceKind;
-                string teamName;
-                if (WebViewHostBase.IsTeamSpace(out spaceKind, out teamName)) { spaceId = teamName ?? spaceKind ?? ""; spaceType = spaceKind ?? ""; }
+                string spaceOrgId = "";
+                string spaceTeamId = "";
+                string teamId;
+                string orgId;
+                if (WebViewHostBase.IsTeamSpace(out teamId, out orgId)) { spaceOrgId = orgId ?? teamId ?? ""; spaceTeamId = teamId ?? ""; }
                 using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60)))
                 {
                     var r = await ImportFileHelper.ImportAsync(
-                        path, auth.Item1, auth.Item2, parentId, spaceId, spaceType, cts.Token).ConfigureAwait(true);
+                        path, auth.Item1, auth.Item2, parentId, spaceOrgId, spaceTeamId, cts.Token).ConfigureAwait(true);
                     if (r == null || !r.Success || string.IsNullOrEmpty(r.ChartId))
                     {
                         string err = r == null ? "" : r.Error;
@@ -230,7 +230,7 @@ namespace SyraBex.Shared.TemplateLibrary
                     try
                     {
                         // 调 chart_info，从 JSON 取标题
-                        string t = TitleOfChartInfo(await TemplateApi.GetChartDefIdsAsync(_host, c).ConfigureAwait(false));
+                        string t = TitleOfChartInfo(await TemplateApi.GetChartInfoAsync(_host, c).ConfigureAwait(false));
                         if (string.IsNullOrEmpty(t)) continue;
                         titles[c] = t;
                         InsertRecordStore.SaveTitle(c, t);

@@ -204,7 +204,7 @@ namespace SyraBex.Shared.TemplateLibrary
                 {
                     var t = new ToolbarLayout { shell = shell };
                     shellForm = t.shell.f;
-                    t._sf = DpiScale.OfScreen(Screen.FromPoint(Cursor.Position));
+                    t._scale = DpiScale.OfScreen(Screen.FromPoint(Cursor.Position));
                     t.Z = t.Px;
                     t.barH = t.Z(52);
                     t.bar = new Panel { Dock = DockStyle.Top, Height = t.barH, BackColor = Color.White };
@@ -483,7 +483,7 @@ namespace SyraBex.Shared.TemplateLibrary
         /// <summary>工具条与推荐栏的布局状态。</summary>
         private sealed partial class ToolbarLayout
         {
-            public float _sf;
+            public float _scale;
             public int barH;
             public Panel bar;
             public Label btnClose;
@@ -528,7 +528,7 @@ namespace SyraBex.Shared.TemplateLibrary
 
             internal int Px(int v)
             {
-                return DpiScale.Px(v, _sf);
+                return DpiScale.Px(v, _scale);
             }
         }
     }

@@ -139,8 +139,8 @@ namespace SyraBex.Shared.TemplateLibrary
                     useLabel = TplUseLabelOf(priceLabel, act);
                 string useArgJson = _js.Serialize(new { chartId = chartId, category = category, kind = kind, action = act, folderId = Str(o, "folderId") });
                 string url = Config.SiteBaseUrl + "/editor/view/" + Uri.EscapeDataString(category) + "?fromnew=1&isTemp=true&chartId=" + Uri.EscapeDataString(chartId);
-                Action<Form, WebView2, Panel> onShellReady = (shell, web, header) =>
-                    SetupTemplatePreviewShell(shell, web, header, chartId, title, kind, category, priceLabel, act, useLabel,
+                Action<Form, WebView2, Panel> onShellReady = (shell, web, content) =>
+                    SetupTemplatePreviewShell(shell, web, content, chartId, title, kind, category, priceLabel, act, useLabel,
                         useArgJson, url, cloneCount, likeCount, isFreeLabel, isVipLabel);
                 try
                 {

@@ -785,7 +785,7 @@ namespace SyraBex.Shared
 
         // 旧版弹窗「本地编辑」的就地切换：云文档存成本地文件后，把当前激活的弹窗容器换成离线编辑器；
         // 返回 false 时 BeginCloudToLocal 另开离线编辑器窗口
-        private Func<string, bool, bool> CreateSaveSizeByPersistor()
+        private Func<string, bool, bool> CreateSwitchActiveDialogToOffline()
         {
             return (file, asNew) => SwitchDialogToOffline(Form.ActiveForm, file, asNew);
         }
