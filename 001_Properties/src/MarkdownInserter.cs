@@ -135,7 +135,7 @@ namespace SyraBex
             {
                 try
                 {
-                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                    if (SyraBex.Shared.WebViewHostBase.IsHttpOrHttpsUrl(url))
                         _r.InlineShapes.AddPicture(url, Type.Missing, Type.Missing, Type.Missing);
                     else
                         _r.InsertAfter("[" + alt + "](" + url + ")");
@@ -204,7 +204,7 @@ namespace SyraBex
             {
                 try
                 {
-                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                    if (SyraBex.Shared.WebViewHostBase.IsHttpOrHttpsUrl(url))
                         _r.InlineShapes.AddPicture(url, Type.Missing, Type.Missing, Type.Missing);
                     else
                         _r.InsertAfter("[" + alt + "](" + url + ")");

@@ -519,7 +519,7 @@ html, body { margin: 0; height: 100%; font-family: -apple-system, ""PingFang SC"
             return new DialogShell { Form = form, Content = content, WebView = wv, SideBar = sidebar, SideWidth = sideW };
         }
 
-		private static bool IsHttpOrHttpsUrl(string url)
+		public static bool IsHttpOrHttpsUrl(string url)
 		{
 			Uri u;
 			return Uri.TryCreate(url, UriKind.Absolute, out u)
