@@ -507,17 +507,18 @@ namespace SyraBex.Shared
     // 1) fetch
     var origFetch = window.fetch;
     if (origFetch) {
+        function sendWith(req, url2, body) {
+            return origFetch.call(window, url2, {
+                method: req.method, headers: req.headers, body: body,
+                credentials: req.credentials, cache: req.cache,
+                redirect: req.redirect, referrerPolicy: req.referrerPolicy,
+                keepalive: req.keepalive, signal: req.signal
+            });
+        }
         function refetch(req, url2) {
             if (url2 === req.url) return origFetch.call(window, req);
             if (!req.body) return origFetch.call(window, url2, req);
-            return req.arrayBuffer().then(function (b) {
-                return origFetch.call(window, url2, {
-                    method: req.method, headers: req.headers, body: b,
-                    credentials: req.credentials, cache: req.cache,
-                    redirect: req.redirect, referrerPolicy: req.referrerPolicy,
-                    keepalive: req.keepalive, signal: req.signal
-                });
-            });
+            return req.arrayBuffer().then(function (b) { return sendWith(req, url2, b); });
         }
         window.fetch = function (input, init) {
             try {
@@ -538,12 +539,7 @@ namespace SyraBex.Shared
                         return req.clone().text().then(function (t) {
                             var t2 = fixBody(t);
                             if (t2 === t) return refetch(req, url2);
-                            return origFetch.call(window, url2, {
-                                method: req.method, headers: req.headers, body: t2,
-                                credentials: req.credentials, cache: req.cache,
-                                redirect: req.redirect, referrerPolicy: req.referrerPolicy,
-                                keepalive: req.keepalive, signal: req.signal
-                            });
+                            return sendWith(req, url2, t2);
                         }, function () { return refetch(req, url2); });
                     }
                     return refetch(req, url2);
