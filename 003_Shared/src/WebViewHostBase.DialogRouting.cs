@@ -509,7 +509,8 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
         bool isHtml = htmlContent != null;
         if (string.IsNullOrEmpty(url))
         {
-            url = Config.DiagramsUrl;
+            // 空 URL：调用方给了登录跳转地址就去登录，否则打开图表首页
+            url = string.IsNullOrEmpty(loginPageUrl) ? Config.DiagramsUrl : loginPageUrl;
         }
 
         System.Action abortReuse = () =>
@@ -600,6 +601,19 @@ public partial class WebViewHostBase : IWebViewHost, IFileAssociationHost
         if (onDialogContentReady != null)
         {
             try { onDialogContentReady(form, webView, contentPanel); } catch { }
+        }
+
+        // 导航结果回调：每次导航成功后把当前地址告诉调用方（登录页除外）
+        if (onNavigated != null)
+        {
+            webView.NavigationCompleted += (s, e) =>
+            {
+                string cur = webView.CoreWebView2?.Source ?? "";
+                if (e.IsSuccess && cur.IndexOf("/login", StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    try { onNavigated(cur); } catch { }
+                }
+            };
         }
 
         // 复用模式不变更窗口几何。

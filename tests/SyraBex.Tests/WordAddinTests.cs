@@ -185,6 +185,22 @@ namespace SyraBex.Tests
             Assert.Single(ShapesOf(meta.Url));
         }
 
+        [Fact]
+        public void OpenDialog_ReportsNavigation_EmptyUrlOpensGivenLoginPage()
+        {
+            string reported = null;
+            _w.Ui(() => { _w.AddIn.OpenDialogUrl(Config.MermaidUrl, onNavigated: u => reported = u); return 0; });
+            Assert.NotNull(_w.Wait(() => reported));
+            Assert.Equal(Config.MermaidUrl, reported);
+            CloseEditor(reported);
+
+            string loginPage = Config.LoginUrl + "?from=dialog";
+            _w.Ui(() => { _w.AddIn.OpenDialogUrl("", loginPage); return 0; });
+            var login = _w.Wait(() => Pages().FirstOrDefault(v => v.CoreWebView2.Source == loginPage));
+            Assert.NotNull(login);
+            _w.Ui(() => { login.FindForm().Close(); return 0; });
+        }
+
         private string Label(string id) => _w.Ui(() => _w.Ribbon.GetLabel(new Button(id)).Replace("\u2060", ""));
 
         [Fact]
